@@ -132,7 +132,12 @@ public sealed class ScriptPipe : IBbsPipe
 
     public string Screen { get { lock (_out) return Pipe.Strip(_out.ToString()); } }
 
-    public void Type(string text) { foreach (var b in Cp437.GetBytes(text)) _in.Writer.TryWrite(b); }
+    /// <summary>ASCII, control keys included, goes as it is; the rest as CP437.</summary>
+    public void Type(string text)
+    {
+        foreach (var ch in text)
+            foreach (var b in ch < 128 ? new[] { (byte)ch } : Cp437.GetBytes(ch.ToString())) _in.Writer.TryWrite(b);
+    }
 
     public Task NegotiateAsync(CancellationToken ct) => Task.CompletedTask;
 

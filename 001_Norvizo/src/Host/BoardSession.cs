@@ -30,7 +30,7 @@ public sealed partial class BoardSession
         try
         {
             Status("logon");
-            await _io.WriteAsync(Screen("connect.ans"), call.Token);
+            await ShowAsync("connect.ans", call.Token);
             if (_io.User is null && !await LogonAsync(call.Token))
             {
                 return;
@@ -91,6 +91,18 @@ public sealed partial class BoardSession
     }
 
     private string Screen(string name) => ThemeSeed.Load(Opt, name, _io.User?.Theme);
+
+    /// <summary>Paints a theme screen; one that clears the screen starts a new page for paging.</summary>
+    private Task ShowAsync(string name, CancellationToken ct)
+    {
+        var screen = Screen(name);
+        if (screen.StartsWith("@CL", StringComparison.Ordinal))
+        {
+            _io.LinesSincePause = 0;
+        }
+
+        return _io.WriteAsync(screen, ct);
+    }
 
     private async Task<string> AskAsync(string prompt, CancellationToken ct, int max = 60, bool password = false)
     {
@@ -229,12 +241,18 @@ public sealed partial class BoardSession
     private async Task WelcomeAsync(CancellationToken ct)
     {
         Status("welcome");
-        await _io.WriteAsync(Screen("welcome.ans"), ct);
+        await ShowAsync("welcome.ans", ct);
         var news = Db.LatestNews();
         if (news is not null)
         {
             await _io.WriteLineAsync($"@CR@X0E  {news.Title}", ct);
             await _io.PrintWrappedAsync(news.Body, ct);
+        }
+
+        var mail = Db.UnreadMail(Me.Id);
+        if (mail > 0)
+        {
+            await _io.WriteLineAsync($"@CR@X0E  You have {mail} unread letter{(mail == 1 ? "" : "s")}.", ct);
         }
 
         await _io.PauseAsync(ct);
@@ -255,14 +273,14 @@ public sealed partial class BoardSession
             }
             else
             {
-                await _io.WriteAsync(Screen("main.ans"), ct);
+                await ShowAsync("main.ans", ct);
                 await _io.WriteAsync("@CR@X0FCommand@X08: @X07", ct);
             }
 
             var key = await ReadCommandAsync(ct);
             if (key == 'G')
             {
-                await _io.WriteAsync(Screen("goodbye.ans"), ct);
+                await ShowAsync("goodbye.ans", ct);
                 return;
             }
 
@@ -320,7 +338,9 @@ public sealed partial class BoardSession
     {
         switch (key)
         {
-            case 'M': case 'E': case 'F': case 'D': case 'A': case 'C': case 'V': case 'I':
+            case 'M': await MessagesAsync(ct); break;
+            case 'E': await EmailAsync(ct); break;
+            case 'F': case 'D': case 'A': case 'C': case 'V': case 'I':
             case 'B': case 'N': case 'O': case 'L': case 'U': case 'W': case 'Y': case 'S':
             case 'T': case 'P': case 'K': case '?': case 'X': case 'Z':
                 await _io.WriteLineAsync("@X0E  That part of the board is not open yet.", ct);
