@@ -62,8 +62,9 @@ public sealed class Board : IDisposable
     }
 
     /// <summary>Connects and logs on with handle and password, up to the main menu.</summary>
-    public async Task<Caller> LogonAsync(string handle, string password)
+    public async Task<Caller> LogonAsync(string handle, string password, bool add = false)
     {
+        if (add) AddUser(handle, password, 50);
         var c = Connect();
         await c.ExpectAsync("Handle");
         c.Line(handle);

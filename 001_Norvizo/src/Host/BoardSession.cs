@@ -231,10 +231,20 @@ public sealed partial class BoardSession
         Db.LogCaller(Me.Handle, _io.Node, Me.Location);
     }
 
-    /// <summary>The call's minutes count toward today at logoff.</summary>
+    /// <summary>
+    /// The call's minutes count toward today at logoff. AnsiIo.TimeLeft lets a caller spend banked
+    /// minutes past the daily allowance, so what was spent past it comes out of the bank.
+    /// </summary>
     private void EndCall()
     {
         Me.MinutesToday += (int)(DateTime.UtcNow - _io.ConnectedUtc).TotalMinutes;
+        var over = Math.Min(Me.TimeBank, Me.MinutesToday - Opt.DailyMinutes);
+        if (over > 0 && Me.Security < Access.Admin)
+        {
+            Me.TimeBank -= over;
+            Me.MinutesToday -= over;
+        }
+
         Db.SaveUser(Me);
     }
 
@@ -336,16 +346,28 @@ public sealed partial class BoardSession
 
     private async Task DispatchAsync(char key, CancellationToken ct)
     {
-        switch (key)
+        Func<CancellationToken, Task>? run = key switch
         {
-            case 'M': await MessagesAsync(ct); break;
-            case 'E': await EmailAsync(ct); break;
-            case 'F': case 'D': case 'A': case 'C': case 'V': case 'I':
-            case 'B': case 'N': case 'O': case 'L': case 'U': case 'W': case 'Y': case 'S':
-            case 'T': case 'P': case 'K': case '?': case 'X': case 'Z':
-                await _io.WriteLineAsync("@X0E  That part of the board is not open yet.", ct);
-                await _io.PauseAsync(ct);
-                break;
+            'M' => MessagesAsync, 'E' => EmailAsync, 'S' => SettingsAsync, 'I' => InterBbsAsync,
+            'B' => BulletinsAsync, 'N' => NewsAsync, 'O' => OneLinersAsync, 'L' => LastCallersAsync,
+            'W' => WhosOnAsync, 'U' => UsersAsync, 'Y' => StatsAsync, 'V' => VoteAsync,
+            'T' => TimeBankAsync, 'K' => KommentAsync, 'X' => ExpertAsync, '?' => HelpAsync,
+            'F' or 'D' or 'A' or 'C' or 'P' or 'Z' => NotYetAsync,
+            _ => null
+        };
+        if (run is null)
+        {
+            return;
+        }
+
+        await run(ct);
+        // Submenus end on their own Quit; everything else waits for a key before the menu repaints.
+        if (key is not ('M' or 'E' or 'S' or 'I'))
+        {
+            await _io.PauseAsync(ct);
         }
     }
+
+    private Task NotYetAsync(CancellationToken ct) =>
+        _io.WriteLineAsync("@X0E  That part of the board is not open yet.", ct);
 }
