@@ -352,7 +352,8 @@ public sealed partial class BoardSession
             'B' => BulletinsAsync, 'N' => NewsAsync, 'O' => OneLinersAsync, 'L' => LastCallersAsync,
             'W' => WhosOnAsync, 'U' => UsersAsync, 'Y' => StatsAsync, 'V' => VoteAsync,
             'T' => TimeBankAsync, 'K' => KommentAsync, 'X' => ExpertAsync, '?' => HelpAsync,
-            'F' or 'D' or 'A' or 'C' or 'P' or 'Z' => NotYetAsync,
+            'F' => FilesAsync, 'A' => GalleryAsync,
+            'D' or 'C' or 'P' or 'Z' => NotYetAsync,
             _ => null
         };
         if (run is null)
@@ -362,7 +363,7 @@ public sealed partial class BoardSession
 
         await run(ct);
         // Submenus end on their own Quit; everything else waits for a key before the menu repaints.
-        if (key is not ('M' or 'E' or 'S' or 'I'))
+        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A'))
         {
             await _io.PauseAsync(ct);
         }
