@@ -1,6 +1,8 @@
+using System.Collections.Concurrent;
 using Microsoft.Extensions.Options;
 using Norvizo.Data;
 using Norvizo.Options;
+using Norvizo.Session;
 
 namespace Norvizo.Host;
 
@@ -17,4 +19,42 @@ public sealed class BoardRuntime
     public BbsOptions Opt { get; }
     public BbsDb Db { get; }
     public NodeHub Nodes { get; }
+    public ChatHub Chat { get; } = new();
+
+    private readonly ConcurrentDictionary<int, AnsiIo> _callers = new();
+    private readonly ConcurrentDictionary<int, ConcurrentQueue<string>> _nodeLines = new();
+
+    /// <summary>The logged-on callers, by node.</summary>
+    public IReadOnlyList<AnsiIo> Callers() => _callers.Values.OrderBy(io => io.Node).ToList();
+
+    public void Register(AnsiIo io) => _callers[io.Node] = io;
+
+    public void Unregister(int node)
+    {
+        _callers.TryRemove(node, out _);
+        _nodeLines.TryRemove(node, out _);
+    }
+
+    /// <summary>A line to one node: at once in chat, otherwise at the caller's next prompt.</summary>
+    public void SendToNode(int node, string line)
+    {
+        if (!Chat.TryDeliver(node, line))
+        {
+            _nodeLines.GetOrAdd(node, _ => new ConcurrentQueue<string>()).Enqueue(line);
+        }
+    }
+
+    public List<string> TakeNodeLines(int node)
+    {
+        var lines = new List<string>();
+        if (_nodeLines.TryGetValue(node, out var q))
+        {
+            while (q.TryDequeue(out var line))
+            {
+                lines.Add(line);
+            }
+        }
+
+        return lines;
+    }
 }

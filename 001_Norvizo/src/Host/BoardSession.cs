@@ -37,6 +37,7 @@ public sealed partial class BoardSession
             }
 
             StartCall();
+            _rt.Register(_io);
             try
             {
                 await WelcomeAsync(call.Token);
@@ -44,6 +45,7 @@ public sealed partial class BoardSession
             }
             finally
             {
+                _rt.Unregister(_io.Node);
                 EndCall();
             }
         }
@@ -75,6 +77,11 @@ public sealed partial class BoardSession
                 }
 
                 Status(_io.Status);
+                // A caller waiting at a menu prompt sees node lines (pages, broadcasts) at once.
+                if (_atPrompt)
+                {
+                    await FlushNodeLinesAsync(call.Token);
+                }
             }
         }
         catch (OperationCanceledException) { }
@@ -312,15 +319,25 @@ public sealed partial class BoardSession
     /// <summary>A hot key acts at once; otherwise a command line ended by Enter.</summary>
     private async Task<char> ReadCommandAsync(CancellationToken ct)
     {
-        if (Me.HotKeys)
+        await FlushNodeLinesAsync(ct);
+        _atPrompt = true;
+        try
         {
-            var k = char.ToUpperInvariant(await _io.ReadKeyAsync(ct));
-            await _io.WriteLineAsync(k >= ' ' ? k.ToString() : "", ct);
-            return k;
-        }
+            if (Me.HotKeys)
+            {
+                var k = char.ToUpperInvariant(await _io.ReadKeyAsync(ct));
+                _atPrompt = false;
+                await _io.WriteLineAsync(k >= ' ' ? k.ToString() : "", ct);
+                return k;
+            }
 
-        var line = (await _io.ReadLineAsync(20, ct: ct)).Trim();
-        return line.Length == 0 ? '\r' : char.ToUpperInvariant(line[0]);
+            var line = (await _io.ReadLineAsync(20, ct: ct)).Trim();
+            return line.Length == 0 ? '\r' : char.ToUpperInvariant(line[0]);
+        }
+        finally
+        {
+            _atPrompt = false;
+        }
     }
 
     /// <summary>The menu ACL: enabled, minimum SL and flags, for the keys in Access.MenuCommands.</summary>
@@ -353,7 +370,8 @@ public sealed partial class BoardSession
             'W' => WhosOnAsync, 'U' => UsersAsync, 'Y' => StatsAsync, 'V' => VoteAsync,
             'T' => TimeBankAsync, 'K' => KommentAsync, 'X' => ExpertAsync, '?' => HelpAsync,
             'F' => FilesAsync, 'A' => GalleryAsync,
-            'D' or 'C' or 'P' or 'Z' => NotYetAsync,
+            'C' => ChatAsync, 'P' => PageAsync,
+            'D' or 'Z' => NotYetAsync,
             _ => null
         };
         if (run is null)
@@ -363,7 +381,7 @@ public sealed partial class BoardSession
 
         await run(ct);
         // Submenus end on their own Quit; everything else waits for a key before the menu repaints.
-        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A'))
+        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A' or 'C'))
         {
             await _io.PauseAsync(ct);
         }
