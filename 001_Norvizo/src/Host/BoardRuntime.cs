@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.Options;
 using Norvizo.Data;
 using Norvizo.Options;
+using Norvizo.Sdk;
 using Norvizo.Session;
 
 namespace Norvizo.Host;
@@ -14,12 +15,21 @@ public sealed class BoardRuntime
         Opt = opt.Value;
         Db = db;
         Nodes = nodes;
+        ReloadDoors();
     }
 
     public BbsOptions Opt { get; }
     public BbsDb Db { get; }
     public NodeHub Nodes { get; }
     public ChatHub Chat { get; } = new();
+    public IReadOnlyList<IDoorModule> Doors { get; private set; } = Array.Empty<IDoorModule>();
+
+    /// <summary>Loads the doors folder (again); returns how many doors it holds.</summary>
+    public int ReloadDoors()
+    {
+        Doors = DoorLoader.Load(Opt.DoorsPath, Db.Syslog);
+        return Doors.Count;
+    }
 
     private readonly ConcurrentDictionary<int, AnsiIo> _callers = new();
     private readonly ConcurrentDictionary<int, ConcurrentQueue<string>> _nodeLines = new();

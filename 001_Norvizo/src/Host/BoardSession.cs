@@ -371,7 +371,8 @@ public sealed partial class BoardSession
             'T' => TimeBankAsync, 'K' => KommentAsync, 'X' => ExpertAsync, '?' => HelpAsync,
             'F' => FilesAsync, 'A' => GalleryAsync,
             'C' => ChatAsync, 'P' => PageAsync,
-            'D' or 'Z' => NotYetAsync,
+            'D' => DoorsAsync,
+            'Z' => NotYetAsync,
             _ => null
         };
         if (run is null)
@@ -381,7 +382,7 @@ public sealed partial class BoardSession
 
         await run(ct);
         // Submenus end on their own Quit; everything else waits for a key before the menu repaints.
-        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A' or 'C'))
+        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A' or 'C' or 'D'))
         {
             await _io.PauseAsync(ct);
         }

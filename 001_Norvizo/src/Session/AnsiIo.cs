@@ -10,7 +10,7 @@ namespace Norvizo.Session;
 /// expanded inline; input is read byte-wise and decoded into editing
 /// strokes.
 /// </summary>
-public sealed class AnsiIo
+public sealed class AnsiIo : Norvizo.Sdk.IDoorTerminal
 {
     readonly IBbsPipe _sock;
     readonly BbsOptions _opt;
