@@ -1,6 +1,7 @@
 using System.Text;
 using System.Threading.Channels;
-using Microsoft.Extensions.Options;
+using Microsoft.Extensions.DependencyInjection;
+using Norvizo.Services;
 using Norvizo.Data;
 using Norvizo.Host;
 using Norvizo.Options;
@@ -29,7 +30,10 @@ public sealed class Board : IDisposable
         };
         tweak?.Invoke(Opt);
         ThemeSeed.Ensure(Opt);
-        Runtime = new BoardRuntime(Microsoft.Extensions.Options.Options.Create(Opt), new BbsDb(Opt), new NodeHub { Max = Opt.MaxNodes });
+        var options = Microsoft.Extensions.Options.Options.Create(Opt);
+        var db = new BbsDb(Opt);
+        var http = new ServiceCollection().AddHttpClient().BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
+        Runtime = new BoardRuntime(options, db, new NodeHub { Max = Opt.MaxNodes }, new EchoMailService(db, options, http));
     }
 
     /// <summary>Where the solution's build puts the doors, beside the board.</summary>

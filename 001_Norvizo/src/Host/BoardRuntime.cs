@@ -3,6 +3,7 @@ using Microsoft.Extensions.Options;
 using Norvizo.Data;
 using Norvizo.Options;
 using Norvizo.Sdk;
+using Norvizo.Services;
 using Norvizo.Session;
 
 namespace Norvizo.Host;
@@ -10,8 +11,9 @@ namespace Norvizo.Host;
 /// <summary>What every node's session shares: options, the database and the node table.</summary>
 public sealed class BoardRuntime
 {
-    public BoardRuntime(IOptions<BbsOptions> opt, BbsDb db, NodeHub nodes)
+    public BoardRuntime(IOptions<BbsOptions> opt, BbsDb db, NodeHub nodes, EchoMailService echo)
     {
+        Echo = echo;
         Opt = opt.Value;
         Db = db;
         Nodes = nodes;
@@ -21,6 +23,7 @@ public sealed class BoardRuntime
     public BbsOptions Opt { get; }
     public BbsDb Db { get; }
     public NodeHub Nodes { get; }
+    public EchoMailService Echo { get; }
     public ChatHub Chat { get; } = new();
     public IReadOnlyList<IDoorModule> Doors { get; private set; } = Array.Empty<IDoorModule>();
 

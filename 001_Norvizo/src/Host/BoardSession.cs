@@ -272,6 +272,11 @@ public sealed partial class BoardSession
             await _io.WriteLineAsync($"@CR@X0E  You have {mail} unread letter{(mail == 1 ? "" : "s")}.", ct);
         }
 
+        if (Me.Security >= Access.CoSysop && Db.UnreadFeedback() is > 0 and var notes)
+        {
+            await _io.WriteLineAsync($"@X0E  {notes} unread feedback for the sysop.", ct);
+        }
+
         await _io.PauseAsync(ct);
     }
 
@@ -372,7 +377,7 @@ public sealed partial class BoardSession
             'F' => FilesAsync, 'A' => GalleryAsync,
             'C' => ChatAsync, 'P' => PageAsync,
             'D' => DoorsAsync,
-            'Z' => NotYetAsync,
+            'Z' => SysopAsync,
             _ => null
         };
         if (run is null)
@@ -382,12 +387,10 @@ public sealed partial class BoardSession
 
         await run(ct);
         // Submenus end on their own Quit; everything else waits for a key before the menu repaints.
-        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A' or 'C' or 'D'))
+        if (key is not ('M' or 'E' or 'S' or 'I' or 'F' or 'A' or 'C' or 'D' or 'Z'))
         {
             await _io.PauseAsync(ct);
         }
     }
 
-    private Task NotYetAsync(CancellationToken ct) =>
-        _io.WriteLineAsync("@X0E  That part of the board is not open yet.", ct);
 }
