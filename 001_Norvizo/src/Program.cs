@@ -14,7 +14,7 @@ Build(args).Run();
 public partial class Program
 {
     /// <summary>
-    /// The board's one host: telnet, the console board and the NeonNet poller as hosted services,
+    /// The board's one host: telnet, SSH, the console board and the NeonNet poller as hosted services,
     /// and /neonnet/toss on BbsOptions.HttpPort. Settings come from the "Bbs" section.
     /// </summary>
     public static WebApplication Build(string[] args)
@@ -29,6 +29,7 @@ public partial class Program
         builder.Services.AddHttpClient("neonnet");
         builder.Services.AddSingleton<EchoMailService>();
         builder.Services.AddHostedService<TelnetHost>();
+        builder.Services.AddHostedService<SshHost>();
         builder.Services.AddHostedService<ConsoleHud>();
         builder.Services.AddHostedService<NeonNetPoller>();
         var app = builder.Build();

@@ -47,7 +47,7 @@ public sealed class SshHost(IOptions<BbsOptions> opt, BoardRuntime runtime, Node
             var conn = new Conn { Ip = RemoteIp(session) };
             state[session] = conn;
 
-            session.Disconnected += (_, _) => state.TryRemove(session, out _);
+            session.Disconnected += (_, _) => state.TryRemove(session, out var _);
 
             session.ServiceRegistered += (_, svc) =>
             {
