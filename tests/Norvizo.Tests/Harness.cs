@@ -118,6 +118,25 @@ public sealed class Caller(ScriptPipe pipe, Task session)
         throw new Xunit.Sdk.XunitException($"Never saw \"{text}\". Screen since the last match:\n{pipe.Screen[_mark..]}");
     }
 
+    /// <summary>Waits until one of the texts appears after the last match; returns which one came first.</summary>
+    public async Task<int> ExpectAnyAsync(params string[] texts)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (DateTime.UtcNow < until)
+        {
+            var screen = pipe.Screen;
+            var at = texts.Select(t => screen.IndexOf(t, _mark, StringComparison.Ordinal)).ToList();
+            var best = Enumerable.Range(0, texts.Length).Where(i => at[i] >= 0).OrderBy(i => at[i]).DefaultIfEmpty(-1).First();
+            if (best >= 0)
+            {
+                _mark = at[best] + texts[best].Length;
+                return best;
+            }
+            await Task.Delay(10);
+        }
+        throw new Xunit.Sdk.XunitException($"Never saw any of \"{string.Join("\", \"", texts)}\". Screen since the last match:\n{pipe.Screen[_mark..]}");
+    }
+
     /// <summary>Waits for the session to end (hangup).</summary>
     public async Task EndedAsync(int seconds = 10)
     {

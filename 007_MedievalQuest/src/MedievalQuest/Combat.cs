@@ -619,7 +619,7 @@ namespace MedievalQuest
         {
             if (c.Turns < 1) return "no Quest turns remain. They cannot fall back.";
             if (c.Retainers == null || c.Retainers.Count == 0) return "no one stands with you.";
-            foreach (var r in c.Retainers) Catalogs.FillRetainer(r);
+            foreach (var each in c.Retainers) Catalogs.FillRetainer(each);
             var r2 = System.Linq.Enumerable.FirstOrDefault(c.Retainers, x => x.Id == retainerId && !x.Fled && x.Hp > 0)
                      ?? System.Linq.Enumerable.FirstOrDefault(c.Retainers, x => !x.Fled && x.Hp > 0);
             if (r2 == null) return "no one left to fall back.";

@@ -203,7 +203,7 @@ public sealed class GameEngine
             if (!string.IsNullOrEmpty(road)) sb.Append(" " + road);
         }
         G.News.Insert(0, new NewsItem { Text = c.Name + ": " + ev.Name + "." });
-        return ActionResult.Win("Omen", sb.ToString(), "");
+        return ActionResult.Win("Omen", "", sb.ToString());
     }
 
     public ActionResult Create(int userId, string userName, string name, string gender, string race, string className)

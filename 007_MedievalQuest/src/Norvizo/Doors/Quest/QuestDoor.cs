@@ -99,7 +99,7 @@ public sealed class QuestDoor : IDoorModule
             await t.WriteLineAsync(
                 $"@X08  HP @X0C{me.Hp}/{me.MaxHp}  @X08mana @X0B{me.Mana}/{me.MaxMana}  @X08{MedievalQuest.Coin.Format(me.Copper)}  @X08turns @X0A{me.Turns}  @X08XP @X07{me.Xp}  @X08lvl @X0F{me.Level}",
                 ct);
-            await t.WriteLineAsync("@X0B  [Q]uest  [A]rena  [D]ungeon  [K] market  [T]emple  [I]nn  [X]P  [R]oad  [N]ews  [Z]uit", ct);
+            await t.WriteLineAsync("@X0B  [Q]uest  [A]rena  [D]ungeon  [K] market  [T]emple  [I]nn  [S]tronghold  [X]P  [R]oad  [N]ews  [Z]uit", ct);
             await t.WriteAsync("@X07  hall> ", ct);
             var k = await DoorShell.Key(t, ct);
             if (k == 'Z') break;
@@ -112,6 +112,7 @@ public sealed class QuestDoor : IDoorModule
             else if (k == 'K') outcome = await Market(t, hall, me, ct);
             else if (k == 'T') lock (DoorShell.Gate) outcome = hall.TempleHeal(me);
             else if (k == 'I') lock (DoorShell.Gate) outcome = hall.InnRest(me);
+            else if (k == 'S') lock (DoorShell.Gate) outcome = hall.BuyStronghold(me);
             else if (k == 'X') lock (DoorShell.Gate) outcome = hall.LevelUp(me);
             else if (k == 'R') await RoadLoop(t, hall, road, me, ct);
             else if (k == 'N')
