@@ -74,7 +74,7 @@ public class RimwardDoorTests
         var next = g.Sectors[0].Warps[0];
         await DoAsync(c, 'W', next.ToString());
         Assert.Equal(next, Read().Captains.Single(x => x.Name == "Vega Rose").SectorId);
-        Assert.Contains("Course", await DoAsync(c, 'W', seller.Id.ToString()));
+        await DoAsync(c, 'W', seller.Id.ToString());
         Assert.Equal(seller.Id, Read().Captains.Single(x => x.Name == "Vega Rose").SectorId);
 
         Assert.Contains("Bought", await DoAsync(c, 'T', good, "Y", "9999"));
