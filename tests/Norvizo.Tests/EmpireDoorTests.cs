@@ -154,7 +154,7 @@ public class EmpireRuleTests : IDisposable
     }
 
     [Fact]
-    public void AWonAttackTakesTheWorldAndALostOneScorches()
+    public void AWonAttackTakesTheWorldAndAnAttackNeedsSomethingHostile()
     {
         var target = _eng.G.Planets.First(p => p.OwnerId != _me.Id && p.OwnerId.HasValue && p.X > 0);
         foreach (var s in _eng.G.Ships.Where(s => s.X == target.X && s.Y == target.Y).ToList()) _eng.G.Ships.Remove(s);
@@ -165,6 +165,11 @@ public class EmpireRuleTests : IDisposable
         Assert.True(_eng.AttackToward(_me, "fleet", fleet.Id, target.X, target.Y).Ok);
         Assert.Equal(_me.Id, target.OwnerId);
         Assert.Equal((target.X, target.Y), (fleet.X, fleet.Y));
-        Assert.Contains("Nothing hostile", _eng.AttackToward(_me, "ship", Mine("Scout").Id, Mine("Scout").X + 1, Mine("Scout").Y).Text);
+        var scout = Mine("Scout");
+        var (ex, ey) = (from dx in new[] { -1, 0, 1 } from dy in new[] { -1, 0, 1 }
+                        let x = scout.X + dx let y = scout.Y + dy
+                        where (dx, dy) != (0, 0) && Grid.In(x, y) && _eng.Occupant(x, y).Kind == "empty"
+                        select (x, y)).First();
+        Assert.Contains("Nothing hostile", _eng.AttackToward(_me, "ship", scout.Id, ex, ey).Text);
     }
 }

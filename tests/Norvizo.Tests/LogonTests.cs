@@ -120,6 +120,22 @@ public class LogonTests
     }
 
     [Fact]
+    public async Task CallerWithNoTimeLeftIsHungUp()
+    {
+        using var b = new Board(o => o.DailyMinutes = 30);
+        var u = b.AddUser("Spent", "pw", 50);
+        u.LastOnDate = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        u.MinutesToday = 30;
+        b.Db.SaveUser(u);
+        var c = b.Connect();
+        await c.ExpectAsync("Handle");
+        c.Line("Spent");
+        c.Line("pw");
+        await c.ExpectAsync("Your time is up for today");
+        await c.EndedAsync();
+    }
+
+    [Fact]
     public async Task IdleCallerIsHungUpAndMinutesAreKept()
     {
         using var b = new Board(o => o.IdleSeconds = 2);
