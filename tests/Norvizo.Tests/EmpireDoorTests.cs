@@ -130,6 +130,10 @@ public class EmpireRuleTests : IDisposable
         Assert.True(_eng.MoveSelected(_me, "ship", scout.Id, scout.X + 4 * step, scout.Y).Ok);
         Assert.Equal(2, scout.MoveLeft);
         Assert.Contains("Too far", _eng.MoveSelected(_me, "ship", scout.Id, scout.X + 3 * step, scout.Y).Text);
+        var fleet = _eng.G.Fleets.Single(f => f.EmpireId == _me.Id);
+        int fx = fleet.X + (fleet.X + 2 < Grid.Size ? 2 : -2);
+        Assert.True(_eng.MoveSelected(_me, "fleet", fleet.Id, fx, fleet.Y).Ok);
+        Assert.All(_eng.G.Ships.Where(s => fleet.ShipIds.Contains(s.Id)), s => Assert.Equal((fx, 2), (s.X, s.MoveLeft)));
         _eng.G.LastGalaxyDate = DateTime.Now.Date.AddDays(-1);
         _eng.Touch(_me);
         Assert.Equal(scout.Speed, scout.MoveLeft);
