@@ -8,17 +8,6 @@ public sealed partial class BoardSession
     private FileArea? _fileArea;
     private GalleryArea? _galleryArea;
 
-    private async Task<bool> OwnerOrSysopAsync(bool owner, CancellationToken ct)
-    {
-        if (owner || Me.Security >= Access.CoSysop)
-        {
-            return true;
-        }
-
-        await _io.WriteLineAsync("@X0C  Only its owner or a sysop may do that.", ct);
-        return false;
-    }
-
     private async Task<T?> PickAsync<T>(string what, List<T> items, Func<T, int> id, CancellationToken ct) where T : class
     {
         var n = await AskNumberAsync(what + " #", ct);
@@ -89,10 +78,10 @@ public sealed partial class BoardSession
                     break;
                 case 'E':
                     if (await PickAsync("File", files, f => f.Id, ct) is { } e
-                        && await OwnerOrSysopAsync(e.Uploader.Equals(Me.Handle, StringComparison.OrdinalIgnoreCase), ct))
+                        && await MayChangeAsync(e.Uploader.Equals(Me.Handle, StringComparison.OrdinalIgnoreCase), Access.CoSysop, "its owner or a sysop", ct))
                     {
-                        var name = await AskAsync($"Name @X08(Enter keeps {e.Name})", ct, 40);
-                        var desc = await AskAsync("Description @X08(Enter keeps it)", ct, 70);
+                        var name = await AskKeepAsync("Name", e.Name, ct, 40);
+                        var desc = await AskKeepAsync("Description", e.Description, ct, 70);
                         var body = await _io.ReadMultilineAsync(e.Body, 2000, 79, ct);
                         if (body.Length == 0)
                         {
@@ -100,8 +89,8 @@ public sealed partial class BoardSession
                             break;
                         }
 
-                        e.Name = name.Length == 0 ? e.Name : name;
-                        e.Description = desc.Length == 0 ? e.Description : desc;
+                        e.Name = name;
+                        e.Description = desc;
                         e.Body = body;
                         Db.UpdateFile(e);
                         await _io.WriteLineAsync("@X0A  Saved.", ct);
@@ -110,7 +99,7 @@ public sealed partial class BoardSession
                     break;
                 case 'K':
                     if (await PickAsync("File", files, f => f.Id, ct) is { } k
-                        && await OwnerOrSysopAsync(k.Uploader.Equals(Me.Handle, StringComparison.OrdinalIgnoreCase), ct)
+                        && await MayChangeAsync(k.Uploader.Equals(Me.Handle, StringComparison.OrdinalIgnoreCase), Access.CoSysop, "its owner or a sysop", ct)
                         && await _io.YesNoAsync($"Kill {k.Name}?", false, ct))
                     {
                         Db.DeleteFile(k.Id);
@@ -223,9 +212,9 @@ public sealed partial class BoardSession
                     await _io.WriteLineAsync("@X0A  Hung in the gallery.", ct);
                     break;
                 case 'E':
-                    if (await PickAsync("Piece", pieces, p => p.Id, ct) is { } e && await OwnerOrSysopAsync(e.ArtistId == Me.Id, ct))
+                    if (await PickAsync("Piece", pieces, p => p.Id, ct) is { } e && await MayChangeAsync(e.ArtistId == Me.Id, Access.CoSysop, "its owner or a sysop", ct))
                     {
-                        var t = await AskAsync($"Title @X08(Enter keeps {e.Title})", ct, 40);
+                        var t = await AskKeepAsync("Title", e.Title, ct, 40);
                         var body = await _io.ReadMultilineAsync(e.AnsiBody, 200, 79, ct);
                         if (body.Length == 0)
                         {
@@ -233,7 +222,7 @@ public sealed partial class BoardSession
                             break;
                         }
 
-                        e.Title = t.Length == 0 ? e.Title : t;
+                        e.Title = t;
                         e.AnsiBody = body;
                         Db.UpdatePiece(e);
                         await _io.WriteLineAsync("@X0A  Saved.", ct);
@@ -241,7 +230,7 @@ public sealed partial class BoardSession
 
                     break;
                 case 'D':
-                    if (await PickAsync("Piece", pieces, p => p.Id, ct) is { } d && await OwnerOrSysopAsync(d.ArtistId == Me.Id, ct)
+                    if (await PickAsync("Piece", pieces, p => p.Id, ct) is { } d && await MayChangeAsync(d.ArtistId == Me.Id, Access.CoSysop, "its owner or a sysop", ct)
                         && await _io.YesNoAsync($"Delete {d.Title}?", false, ct))
                     {
                         Db.DeletePiece(d.Id);

@@ -14,14 +14,15 @@ public sealed partial class BoardSession
     private async Task<int> AskNumberAsync(string prompt, CancellationToken ct)
         => int.TryParse(await AskAsync(prompt, ct, 9), out var n) ? n : -1;
 
-    private async Task<bool> MayChangeAsync(int ownerId, CancellationToken ct)
+    /// <summary>The owner of a thing may change it, and so may anyone from the given level up.</summary>
+    private async Task<bool> MayChangeAsync(bool owner, int level, string who, CancellationToken ct)
     {
-        if (ownerId == Me.Id || Me.Security >= Access.Moderator)
+        if (owner || Me.Security >= level)
         {
             return true;
         }
 
-        await _io.WriteLineAsync("@X0C  Only the author or a moderator may do that.", ct);
+        await _io.WriteLineAsync($"@X0C  Only {who} may do that.", ct);
         return false;
     }
 
@@ -78,7 +79,8 @@ public sealed partial class BoardSession
         await _io.WriteLineAsync("@CR@X0F  #   Area                        New", ct);
         foreach (var a in areas)
         {
-            var fresh = Db.LastMessageId(a.Id) > Db.Pointer(Me.Id, a.Id) ? Db.ListMessages(a.Id, Db.Pointer(Me.Id, a.Id), 10000).Count : 0;
+            var pointer = Db.Pointer(Me.Id, a.Id);
+            var fresh = Db.LastMessageId(a.Id) > pointer ? Db.ListMessages(a.Id, pointer, 10000).Count : 0;
             await _io.WriteLineAsync($"@X0B{a.Id,3}   @X07{a.Name,-26}  @X0E{fresh,4}{(a.IsEcho ? "  @X08echo " + a.EchoTag : "")}", ct);
             await _io.MoreAsync(ct);
         }
@@ -268,7 +270,7 @@ public sealed partial class BoardSession
 
     private async Task KillMessageAsync(MessageArea area, CancellationToken ct)
     {
-        if (await PickMessageAsync(area, ct) is { } m && await MayChangeAsync(m.FromUserId, ct)
+        if (await PickMessageAsync(area, ct) is { } m && await MayChangeAsync(m.FromUserId == Me.Id, Access.Moderator, "the author or a moderator", ct)
             && await _io.YesNoAsync($"Kill #{m.Id} \"{m.Subject}\"?", false, ct))
         {
             Db.KillMessage(m.Id);
@@ -278,12 +280,12 @@ public sealed partial class BoardSession
 
     private async Task EditMessageAsync(MessageArea area, CancellationToken ct)
     {
-        if (await PickMessageAsync(area, ct) is not { } m || !await MayChangeAsync(m.FromUserId, ct))
+        if (await PickMessageAsync(area, ct) is not { } m || !await MayChangeAsync(m.FromUserId == Me.Id, Access.Moderator, "the author or a moderator", ct))
         {
             return;
         }
 
-        var subject = await AskAsync($"Subject @X08(Enter keeps \"{m.Subject}\")", ct);
+        var subject = await AskKeepAsync("Subject", m.Subject, ct);
         var body = await _io.ReadMultilineAsync(m.Body, ct);
         if (body.Length == 0)
         {
@@ -291,7 +293,7 @@ public sealed partial class BoardSession
             return;
         }
 
-        Db.EditMessage(m.Id, subject.Length == 0 ? m.Subject : subject, body);
+        Db.EditMessage(m.Id, subject, body);
         await _io.WriteLineAsync("@X0A  Saved.", ct);
     }
 

@@ -6,15 +6,6 @@ namespace Norvizo.Host;
 /// <summary>[Z] the sysop console (Access.CoSysop and up).</summary>
 public sealed partial class BoardSession
 {
-    private async Task<string> AskKeepAsync(string prompt, string current, CancellationToken ct, int max = 60)
-    {
-        var answer = await AskAsync($"{prompt} @X08[{current}]", ct, max);
-        return answer.Length == 0 ? current : answer;
-    }
-
-    private async Task<int> AskKeepAsync(string prompt, int current, CancellationToken ct) =>
-        int.TryParse(await AskAsync($"{prompt} @X08[{current}]", ct, 9), out var n) ? n : current;
-
     private async Task<char> SubMenuAsync(string title, string keys, CancellationToken ct)
     {
         await _io.WriteAsync($"@CR@X0F{title}@X08: {keys}: @X07", ct);

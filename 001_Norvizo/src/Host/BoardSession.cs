@@ -117,6 +117,16 @@ public sealed partial class BoardSession
         return (await _io.ReadLineAsync(max, password, ct)).Trim();
     }
 
+    /// <summary>An answer that keeps the current value when the caller just presses Enter.</summary>
+    private async Task<string> AskKeepAsync(string prompt, string current, CancellationToken ct, int max = 60)
+    {
+        var answer = await AskAsync($"{prompt} @X08[{current}]", ct, max);
+        return answer.Length == 0 ? current : answer;
+    }
+
+    private async Task<int> AskKeepAsync(string prompt, int current, CancellationToken ct) =>
+        int.TryParse(await AskAsync($"{prompt} @X08[{current}]", ct, 9), out var n) ? n : current;
+
     // ------------------------------------------------------------------
     //  Logon
     // ------------------------------------------------------------------
