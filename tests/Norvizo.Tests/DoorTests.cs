@@ -151,4 +151,15 @@ public class DoorTests
         Assert.Equal(0, await one.GetUserJsonAsync<int>(2, "k"));
         Assert.Null(await two.GetJsonAsync<List<int>>("k"));
     }
+
+    [Fact]
+    public async Task HostListsOnlyLoggedOnHandles()
+    {
+        using var b = new Board();
+        await b.LogonAsync("Zed", "pw", add: true);
+        await b.Connect().ExpectAsync("Handle");
+        var io = new Norvizo.Session.AnsiIo(new ScriptPipe(), b.Opt) { User = b.AddUser("Kv", "pw", 50) };
+        var host = new Norvizo.Host.DoorContext(b.Runtime, io, new Norvizo.Sdk.DoorManifest { Id = "one" }).Host;
+        Assert.Equal(new[] { "Zed" }, host.OnlineHandles());
+    }
 }

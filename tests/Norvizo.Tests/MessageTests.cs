@@ -147,7 +147,7 @@ public class MessageTests
         s.Key('\r');
         s.Key('S');
         s.Line("reader");
-        s.Line("Meet");
+        s.Line("Re: Meet");
         await s.ExpectAsync("Editor");
         s.Type("at the bar\x13");
         await s.ExpectAsync("Sent to Reader");
@@ -165,8 +165,12 @@ public class MessageTests
         c.Key('R');
         c.Line("1");
         await c.ExpectAsync("at the bar");
-        c.Key('N');
+        c.Key('Y');
+        c.Line("on my way");
+        c.Line("/S");
+        await c.ExpectAsync("Sent to Sender");
         Assert.Equal(0, b.Db.UnreadMail(b.Db.FindUser("Reader")!.Id));
+        Assert.Equal("Re: Meet", b.Db.Inbox(b.Db.FindUser("Sender")!.Id).Single().Subject);
         c.Key('\r');
         c.Key('K');
         c.Line("1");

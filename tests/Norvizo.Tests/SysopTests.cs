@@ -25,10 +25,13 @@ public class SysopTests
     [Fact]
     public async Task ValidateEditUserKickAndBroadcast()
     {
-        using var b = new Board();
+        using var b = new Board(o => o.MaxNodes = 4);
         var fresh = b.AddUser("Fresh", "pw", 10);
         fresh.Validated = false;
         b.Db.SaveUser(fresh);
+        var waiting = b.Connect();
+        await waiting.ExpectAsync("Handle");
+        var f = await b.LogonAsync("Fresh", "pw");
         var other = await b.LogonAsync("Other", "pw", add: true);
         var s = await ConsoleAsync(b);
         s.Key('V');
@@ -36,6 +39,8 @@ public class SysopTests
         s.Key('Y');
         await s.ExpectAsync("pause");
         s.Key('\r');
+        f.Key('G');
+        await f.EndedAsync();
         Assert.Equal(b.Opt.ValidatedSecurity, b.Db.FindUser("Fresh")!.Security);
 
         s.Key('U');
@@ -45,25 +50,28 @@ public class SysopTests
         s.Line("500");
         s.Line("");
         s.Line("good egg");
-        s.Key('N');
+        s.Key('Y');
         s.Key('\r');
         await s.ExpectAsync("Other saved");
         s.Key('\r');
-        var o = b.Db.FindUser("Other")!;
-        Assert.Equal(("ABZ", 500, "good egg", 50), (o.Flags, o.Credits, o.Note, o.Security));
 
         s.Key('B');
         s.Line("board goes down at midnight");
         await other.ExpectAsync("Root (sysop): board goes down at midnight");
         s.Key('\r');
         s.Key('K');
-        s.Line("1");
-        await s.ExpectAsync("Node 1 hung up");
+        s.Line(b.Nodes.All().Single(n => n.Handle == "Other").Node.ToString());
+        await s.ExpectAsync("hung up");
         await other.EndedAsync();
+        var o = b.Db.FindUser("Other")!;
+        Assert.Equal(("ABZ", 500, "good egg", 50, true), (o.Flags, o.Credits, o.Note, o.Security, o.Banned));
 
-        var f = await b.LogonAsync("Fresh", "pw");
+        waiting.Pipe.Dispose();
+        await waiting.EndedAsync();
+        f = await b.LogonAsync("Fresh", "pw");
         f.Key('Y');
         await f.ExpectAsync("security  50");
+        Assert.DoesNotContain("midnight", f.Pipe.Screen);
     }
 
     [Fact]

@@ -48,10 +48,10 @@ public sealed class BoardRuntime
         _nodeLines.TryRemove(node, out _);
     }
 
-    /// <summary>A line to one node: at once in chat, otherwise at the caller's next prompt.</summary>
+    /// <summary>A line to the caller logged on at one node: at once in chat, otherwise at their next prompt.</summary>
     public void SendToNode(int node, string line)
     {
-        if (!Chat.TryDeliver(node, line))
+        if (!Chat.TryDeliver(node, line) && _callers.ContainsKey(node))
         {
             _nodeLines.GetOrAdd(node, _ => new ConcurrentQueue<string>()).Enqueue(line);
         }

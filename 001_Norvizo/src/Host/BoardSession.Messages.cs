@@ -375,7 +375,8 @@ public sealed partial class BoardSession
             return;
         }
 
-        var subject = replyTo is null ? await AskAsync("Subject", ct) : "Re: " + replyTo.Subject;
+        var subject = replyTo is null ? await AskAsync("Subject", ct)
+            : replyTo.Subject.StartsWith("Re:", StringComparison.OrdinalIgnoreCase) ? replyTo.Subject : "Re: " + replyTo.Subject;
         if (subject.Length == 0)
         {
             return;

@@ -73,11 +73,7 @@ public sealed partial class BoardSession
             return;
         }
 
-        if (u.Id == Me.Id)
-        {
-            u = Me;
-        }
-
+        u = Live(u);
         u.Security = Math.Clamp(await AskKeepAsync("Security", u.Security, ct), 0, Access.Admin);
         u.Flags = Access.NormalizeFlags(await AskKeepAsync("Flags", u.Flags, ct, 26));
         u.Credits = await AskKeepAsync("Credits", u.Credits, ct);
@@ -89,9 +85,12 @@ public sealed partial class BoardSession
         await _io.WriteLineAsync($"@X0A  {u.Handle} saved.", ct);
     }
 
+    /// <summary>A caller on line saves their own copy at logoff, so the sysop edits that copy.</summary>
+    private User Live(User u) => _rt.Callers().Select(c => c.User!).FirstOrDefault(x => x.Id == u.Id) ?? u;
+
     private async Task ValidateAsync(CancellationToken ct)
     {
-        var waiting = Db.AllUsers().Where(u => !u.Validated).ToList();
+        var waiting = Db.AllUsers().Where(u => !u.Validated).Select(Live).ToList();
         if (waiting.Count == 0)
         {
             await _io.WriteLineAsync("@X08  Nobody is waiting.", ct);

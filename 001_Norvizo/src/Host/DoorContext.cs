@@ -70,7 +70,7 @@ public sealed class DoorContext : IDoorContext
     {
         public string BoardName => rt.Opt.BoardName;
         public string SysopName => rt.Opt.SysopName;
-        public IReadOnlyList<string> OnlineHandles() => rt.Nodes.All().Select(n => n.Handle).ToList();
+        public IReadOnlyList<string> OnlineHandles() => rt.Callers().Select(c => c.User!.Handle).ToList();
         public void Log(string message) => rt.Db.Syslog(message);
         public void ChargeMinutes(int minutes) => io.User!.MinutesToday += minutes;
     }
