@@ -128,14 +128,22 @@ public sealed class Channel
         _channel.SendAsync(Microsoft.DevTunnels.Ssh.Buffer.From(data), CancellationToken.None).GetAwaiter().GetResult();
     }
 
-    /// <summary>Closes the channel and with it the client's session.</summary>
+    /// <summary>
+    /// Ends the channel (EOF, then close) and lets the client act on it: it writes out what it holds
+    /// and ends the session itself. The session is disconnected only if the client has not within a bound.
+    /// </summary>
     public void SendClose()
     {
+        var session = _channel.Session;
+        var ended = new TaskCompletionSource();
+        session.Closed += (_, _) => ended.TrySetResult();
         if (!_channel.IsClosed)
         {
+            _channel.SendAsync(Microsoft.DevTunnels.Ssh.Buffer.Empty, CancellationToken.None).Wait(TimeSpan.FromSeconds(2));
             _channel.CloseAsync(CancellationToken.None).Wait(TimeSpan.FromSeconds(2));
         }
 
-        _ = _channel.Session.CloseAsync(SshDisconnectReason.ByApplication, "bye");
+        _ = Task.WhenAny(ended.Task, Task.Delay(TimeSpan.FromSeconds(5)))
+            .ContinueWith(_ => session.CloseAsync(SshDisconnectReason.ByApplication, "bye"));
     }
 }

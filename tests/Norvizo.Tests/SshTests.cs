@@ -19,6 +19,7 @@ public class SshTests
         readonly SshChannel _channel = channel;
         readonly StringBuilder _seen = new();
         int _mark;
+        public readonly TaskCompletionSource Ended = new();
 
         public static async Task<Shell> OpenAsync(SshClientSession session, uint columns)
         {
@@ -28,6 +29,7 @@ public class SshTests
                 lock (shell._seen) shell._seen.Append(Pipe.Strip(Cp437.GetString(d.ToArray(), 0, d.Count)));
                 shell._channel.AdjustWindow((uint)d.Count);
             };
+            shell._channel.Closed += (_, _) => shell.Ended.TrySetResult();
             await shell._channel.RequestAsync(new TerminalRequestMessage { Term = "xterm", Columns = columns, Rows = 30 });
             await shell._channel.RequestAsync(new ShellRequestMessage());
             return shell;
@@ -89,6 +91,13 @@ public class SshTests
         Assert.True(guestOk);
         var logon = await Shell.OpenAsync(guest, 80);
         await logon.ExpectAsync("Handle (or NEW)");
+
+        // The goodbye screen, then the channel's end; the client, not the server, ends the session.
+        await shell.SendAsync("G");
+        await shell.ExpectAsync("LINK DROP");
+        await shell.Ended.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(500);
+        Assert.False(session.IsClosed);
 
         await app.StopAsync();
     }
