@@ -58,6 +58,7 @@ public class CyberNeonDoorTests
             ch.Turns = 60; ch.Nuyen = 20_000; ch.MaxHp = 400; ch.Hp = 395; ch.Stats.Meat = 20;
             ch.Skills.MeleeCombat = ch.Skills.Firearms = ch.Stats.Reaction = ch.Stats.Strength = 25;
         });
+        await b.ReloadDoorsAsync(c);
 
         c.Key('C');
         await c.ExpectAsync("Kira Volt  Street Samurai  Street Meat");

@@ -74,6 +74,7 @@ public class EmpireDoorTests
             foreach (var s in st.Ships.Where(s => hf.ShipIds.Contains(s.Id))) { (s.X, s.Y) = (hf.X, hf.Y); s.Weapons = 200; }
             st.LastGalaxyDate = DateTime.Now.Date.AddDays(-1);
         });
+        await b.ReloadDoorsAsync(c);
         c.Key('E');
         await c.ExpectAsync(Menu);
         await DoAsync(c, 'S');

@@ -80,6 +80,14 @@ public sealed class Board : IDisposable
         return c;
     }
 
+    /// <summary>As the sysop's [Z][D]: the doors load again, so a game door reads its files again; the caller's door menu shows them.</summary>
+    public async Task ReloadDoorsAsync(Caller atDoorMenu)
+    {
+        Runtime.ReloadDoors();
+        atDoorMenu.Key('\r');
+        await atDoorMenu.ExpectAsync("Door (Q quits)");
+    }
+
     public void Dispose()
     {
         _stop.Cancel();

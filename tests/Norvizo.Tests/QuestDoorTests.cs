@@ -62,6 +62,7 @@ public class QuestDoorTests
         await c.ExpectAsync("Door (Q quits)");
         // A hardier knight with a full purse of turns, so that one session can try everything.
         Edit(ch => { ch.Turns = 60; ch.Hp = ch.MaxHp = 400; ch.Stats.Combat = ch.Stats.Strength = 25; });
+        await b.ReloadDoorsAsync(c);
 
         c.Key('M');
         await c.ExpectAsync("turns 60");
@@ -110,7 +111,9 @@ public class QuestDoorTests
         await c.ExpectAsync("You now keep the Timber Lean-to");
         Assert.Equal("hall>", await NextAsync(c));
         c.Key('Z');
+        await c.ExpectAsync("Door (Q quits)");
         Edit(ch => ch.Xp = Titles.XpToNext(1));
+        await b.ReloadDoorsAsync(c);
         c.Key('M');
         c.Key('X');
         await c.ExpectAsync("Level 1 → 2");

@@ -67,6 +67,7 @@ public class RimwardDoorTests
         var buyer = g.Sectors.First(s => s.Port is { OreMode: "B" } && !s.Fed && s.Id != seller.Id && WorldGen.Bfs(g, seller.Id, s.Id).Count > 1);
         var open = g.Sectors.First(s => !s.Fed && s.Port == null && s.PlanetId == null && WorldGen.Bfs(g, 2, s.Id).Count > 1);
         Edit(st => { var me = st.Captains.Single(x => x.Name == "Vega Rose"); me.Credits = 100_000; me.Watches = 500; });
+        await b.ReloadDoorsAsync(c);
 
         c.Key('T');
         await c.ExpectAsync(Menu);
@@ -99,6 +100,7 @@ public class RimwardDoorTests
         c.Key('Q');
         await c.ExpectAsync("Door (Q quits)");
         Edit(st => st.Captains.Single(x => x.Name == "Orion Star").SectorId = open.Id);
+        await b.ReloadDoorsAsync(c);
         c.Key('T');
         await c.ExpectAsync(Menu);
         var orion = Read().Captains.Single(x => x.Name == "Orion Star").Id;
@@ -116,6 +118,31 @@ public class RimwardDoorTests
 
         c = await EnterAsync(b, "Vega");
         await c.ExpectAsync("Vega Rose  Courier");
+    }
+
+    [Fact]
+    public async Task TwoCaptainsInTheDoorAtOnceKeepBothMoves()
+    {
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+        using var b = new Board();
+        var captains = new List<Caller>();
+        foreach (var handle in new[] { "Vega", "Orion" })
+        {
+            b.AddUser(handle, "pw", 50);
+            var c = await EnterAsync(b, handle);
+            c.Line(handle + " Star");
+            await c.ExpectAsync("Undocked");
+            c.Key('\r');
+            await c.ExpectAsync(Menu);
+            captains.Add(c);
+        }
+        var warps = Read().Sectors[0].Warps;
+        await DoAsync(captains[0], 'W', warps[0].ToString());
+        await DoAsync(captains[1], 'W', warps[1].ToString());
+        foreach (var c in captains) c.Key('Q');
+        var g = Read();
+        Assert.Equal(warps[0], g.Captains.Single(x => x.Name == "Vega Star").SectorId);
+        Assert.Equal(warps[1], g.Captains.Single(x => x.Name == "Orion Star").SectorId);
     }
 }
 

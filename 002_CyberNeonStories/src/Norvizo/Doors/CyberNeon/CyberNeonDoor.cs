@@ -12,13 +12,16 @@ public sealed class CyberNeonDoor : IDoorModule
         MinSecurity=10, MenuKey='C'
     };
 
+    // One store for every session in the process, so no session saves a stale copy over another's moves.
+    static GameStore? _store;
+
     public async Task RunAsync(IDoorContext ctx, CancellationToken ct)
     {
         var t=ctx.Terminal;
         await t.WriteLineAsync("@X08  Lighting the grid...",ct);
         // Every engine call runs under the shared Gate lock, and no await ever happens while it is
         // held, so terminal I/O from one session never blocks other sessions' engine access.
-        GameEngine eng; lock(Gate) eng=new GameEngine(new GameStore(Folder("cyberneon")));
+        GameEngine eng; lock(Gate) eng=new GameEngine(_store??=new GameStore(Folder("cyberneon")));
         Character? me; lock(Gate) me=eng.GetByUser(ctx.User.Id);
         if(me==null){
             await Banner(t,"CYBERNEON","pick a body",ct);

@@ -21,6 +21,9 @@ public sealed class EmpireDoor : IDoorModule
         MinSecurity = 10, MenuKey = 'E',
     };
 
+    // One store for every session in the process, so no session saves a stale copy over another's orders.
+    private static GameStore? _store;
+
     public async Task RunAsync(IDoorContext ctx, CancellationToken ct)
     {
         var t = ctx.Terminal;
@@ -29,7 +32,7 @@ public sealed class EmpireDoor : IDoorModule
         // A new engine is built for each session over the shared store; building it under the gate
         // keeps it from seeding or loading while another session writes.
         lock (DoorShell.Gate)
-            eng = new GameEngine(new GameStore(DoorShell.Folder("galactic")));
+            eng = new GameEngine(_store ??= new GameStore(DoorShell.Folder("galactic")));
 
         Empire? me;
         lock (DoorShell.Gate)

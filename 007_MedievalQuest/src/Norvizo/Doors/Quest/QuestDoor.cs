@@ -19,6 +19,10 @@ public sealed class QuestDoor : IDoorModule
         MinSecurity = 10, MenuKey = 'M'
     };
 
+    // One hall store and one road store for every session in the process, so no session saves a stale copy over another's moves.
+    private static MedievalQuest.GameStore? _hall;
+    private static Nortazo.GameStore? _road;
+
     public async Task RunAsync(IDoorContext ctx, CancellationToken ct)
     {
         var t = ctx.Terminal;
@@ -27,13 +31,12 @@ public sealed class QuestDoor : IDoorModule
         Nortazo.GameEngine road;
         MedievalQuest.GameStore store;
         Nortazo.GameStore lstore;
-        // Both stores and engines are constructed under the shared gate because every session
-        // builds them from the same folders; first-run generation of kits, spells and the road
-        // must not race another session.
+        // Both stores and engines are taken under the shared gate because every session uses the
+        // same stores; first-run generation of kits, spells and the road must not race another session.
         lock (DoorShell.Gate)
         {
-            store = new MedievalQuest.GameStore(DoorShell.Folder("quest"));
-            lstore = new Nortazo.GameStore(DoorShell.Folder("Nortazo"));
+            store = _hall ??= new MedievalQuest.GameStore(DoorShell.Folder("quest"));
+            lstore = _road ??= new Nortazo.GameStore(DoorShell.Folder("Nortazo"));
             hall = new MedievalQuest.GameEngine(store);
             // The road engine is handed the hall store as well, so road actions work on the same
             // characters the hall reads and writes.

@@ -12,6 +12,9 @@ public sealed class RimwardDoor : IDoorModule
         Description = "Warp-graph trade: ore, organics, equipment. Stardock, citadels, corsairs."
     };
 
+    // One store for every session in the process, so no session saves a stale copy over another's moves.
+    private static GameStore? _store;
+
     public async Task RunAsync(IDoorContext ctx, CancellationToken ct)
     {
         var t = ctx.Terminal;
@@ -21,7 +24,7 @@ public sealed class RimwardDoor : IDoorModule
         // takes DoorShell.Gate briefly and all terminal I/O happens outside it.
         lock (DoorShell.Gate)
         {
-            store = new GameStore(DoorShell.Folder("rimward"));
+            store = _store ??= new GameStore(DoorShell.Folder("rimward"));
             eng = new GameEngine(store);
         }
         // A null result means this user id has no captain yet, which leads to the naming and
