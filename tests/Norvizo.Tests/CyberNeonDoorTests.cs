@@ -57,6 +57,7 @@ public class CyberNeonDoorTests
         {
             ch.Turns = 60; ch.Nuyen = 20_000; ch.MaxHp = 400; ch.Hp = 395; ch.Stats.Meat = 20;
             ch.Skills.MeleeCombat = ch.Skills.Firearms = ch.Stats.Reaction = ch.Stats.Strength = 25;
+            ch.Level = 4; ch.Xp = Titles.XpToNext(4); ch.HomeLevel = 1;
         });
         await b.ReloadDoorsAsync(c);
 
@@ -103,6 +104,17 @@ public class CyberNeonDoorTests
         if (await NextAsync(c) == "blow> ") await FightOutAsync(c);
         c.Key('X');
         await c.ExpectAsync("Street level");
+        Assert.Equal("  > ", await NextAsync(c));
+        c.Key('L');
+        await c.ExpectAsync("New title: Gutter Punk. Three street tricks wait");
+        Assert.Equal("  > ", await NextAsync(c));
+        c.Key('H');
+        await c.ExpectAsync("trick #");
+        c.Line("1");
+        await c.ExpectAsync("You learn");
+        Assert.Equal("  > ", await NextAsync(c));
+        c.Key('H');
+        await c.ExpectAnyAsync("You now keep the", " wants ");
         Assert.Equal("  > ", await NextAsync(c));
         c.Key('N');
         await c.ExpectAsync("A new chronicle of CyberNeon Stories begins");

@@ -170,11 +170,25 @@ public class EmpireRuleTests : IDisposable
         Assert.True(_eng.AttackToward(_me, "fleet", fleet.Id, target.X, target.Y).Ok);
         Assert.Equal(_me.Id, target.OwnerId);
         Assert.Equal((target.X, target.Y), (fleet.X, fleet.Y));
+        (int, int) EmptyNear(int x0, int y0) => (from dx in new[] { -1, 0, 1 } from dy in new[] { -1, 0, 1 }
+                                                 let x = x0 + dx let y = y0 + dy
+                                                 where (dx, dy) != (0, 0) && Grid.In(x, y) && _eng.Occupant(x, y).Kind == "empty"
+                                                 select (x, y)).First();
+
+        // A fight won with enemy hulls left in the cell holds the field where the fleet stands.
+        var foe = _eng.G.Empires.First(e => e.Id != _me.Id).Id;
+        var (hx, hy) = EmptyNear(fleet.X, fleet.Y);
+        for (var i = 0; i < 10; i++) _eng.G.Ships.Add(new Ship { Id = 90_000 + i, EmpireId = foe, ClassName = "Scout", Name = "Picket", X = hx, Y = hy, Defense = 100 });
+        var hulls = _eng.G.Ships.Where(s => fleet.ShipIds.Contains(s.Id)).ToList();
+        foreach (var s in hulls) { s.Weapons = 1400 / hulls.Count; s.MoveLeft = 9; }
+        var held = _eng.AttackToward(_me, "fleet", fleet.Id, hx, hy);
+        Assert.Equal(("Victory", (target.X, target.Y)), (held.Title, (fleet.X, fleet.Y)));
+        Assert.Contains(_eng.G.Ships, s => (s.X, s.Y, s.EmpireId) == (hx, hy, foe));
+        Assert.EndsWith("holds the field.", _eng.G.News[0].Text);
+        Assert.All(hulls, s => Assert.Equal(9, s.MoveLeft));
+
         var scout = Mine("Scout");
-        var (ex, ey) = (from dx in new[] { -1, 0, 1 } from dy in new[] { -1, 0, 1 }
-                        let x = scout.X + dx let y = scout.Y + dy
-                        where (dx, dy) != (0, 0) && Grid.In(x, y) && _eng.Occupant(x, y).Kind == "empty"
-                        select (x, y)).First();
+        var (ex, ey) = EmptyNear(scout.X, scout.Y);
         Assert.Contains("Nothing hostile", _eng.AttackToward(_me, "ship", scout.Id, ex, ey).Text);
     }
 }

@@ -112,9 +112,12 @@ public class QuestDoorTests
         Assert.Equal("hall>", await NextAsync(c));
         c.Key('Z');
         await c.ExpectAsync("Door (Q quits)");
-        Edit(ch => ch.Xp = Titles.XpToNext(1));
+        Edit(ch => { ch.Xp = Titles.XpToNext(1); ch.Hp = 10; ch.Copper = 100_000; });
         await b.ReloadDoorsAsync(c);
         c.Key('M');
+        c.Key('I');
+        await c.ExpectAsync("HP and mana restored");
+        Assert.Equal("hall>", await NextAsync(c));
         c.Key('X');
         await c.ExpectAsync("Level 1 → 2");
         Assert.Equal("hall>", await NextAsync(c));
@@ -123,6 +126,9 @@ public class QuestDoorTests
         await c.ExpectAsync("Tirell");
         await c.ExpectAsync("road>");
         c.Key('L');
+        Assert.Equal("road>", await NextAsync(c));
+        c.Key('A');
+        await c.ExpectAsync("Towns do not roll the hundred");
         Assert.Equal("road>", await NextAsync(c));
         c.Key('N');
         await c.ExpectAsync("You go north");

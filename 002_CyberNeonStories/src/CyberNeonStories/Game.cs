@@ -443,7 +443,7 @@ namespace CyberNeonStories
 
         /// <summary>Level 1 is Street Meat, the top level an Edgerunner.</summary>
         public static string For(int level) =>
-            ClampLevel(level) == MaxLevel ? Names[^1] : Names[Math.Min(Names.Length - 2, (ClampLevel(level) - 1) / 5)];
+            ClampLevel(level) == MaxLevel ? Names[^1] : Names[Math.Min(Names.Length - 2, ClampLevel(level) / 5)];
 
         public static int XpToNext(int level) => 80 * ClampLevel(level) + 20 * ClampLevel(level) * ClampLevel(level);
     }

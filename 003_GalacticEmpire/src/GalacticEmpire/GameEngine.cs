@@ -279,16 +279,19 @@ namespace GalacticEmpire
             var defenders = G.Ships.Where(s => s.X == tx && s.Y == ty && s.EmpireId != me.Id).ToList();
             var world = G.Planets.FirstOrDefault(p => p.X == tx && p.Y == ty && p.OwnerId.HasValue && p.OwnerId != me.Id);
             var defender = GetEmpire(defenders.FirstOrDefault()?.EmpireId ?? world?.OwnerId ?? 0);
-            bool won = true;
+            // Combat.Fight's verdict decides the fight; a won fight that leaves enemy hulls in the cell
+            // holds the field where it is, and neither storms the world nor moves in.
+            bool won = true, cleared = true;
             if (defenders.Count > 0)
             {
                 var r = Combat.Fight(G, ships, defenders, me.Tech, defender?.Tech ?? 0, name, defender?.Name ?? "the defenders");
                 text.Append(r.Text);
-                won = r.Ok && G.Ships.Count(s => s.X == tx && s.Y == ty && s.EmpireId != me.Id) == 0;
+                won = r.Ok;
+                cleared = G.Ships.Count(s => s.X == tx && s.Y == ty && s.EmpireId != me.Id) == 0;
                 DropEmptyFleets();
             }
             ships = ships.Where(s => G.Ships.Contains(s)).ToList();
-            if (won && world != null && ships.Count > 0)
+            if (won && cleared && world != null && ships.Count > 0)
             {
                 int a = Combat.FleetPower(ships, me.Tech) + Dice.D(10) + Dice.D(10);
                 int d = Combat.PlanetDefense(world, defender?.Tech ?? 0, Enumerable.Empty<Ship>());
@@ -313,8 +316,8 @@ namespace GalacticEmpire
             }
             ships = ships.Where(s => G.Ships.Contains(s)).ToList();
             if (ships.Count == 0) fleet = null;
-            if (won && ships.Count > 0) Arrive(me, ships, fleet, tx, ty);
-            else foreach (var s in ships) s.MoveLeft = 0;
+            if (won && cleared && ships.Count > 0) Arrive(me, ships, fleet, tx, ty);
+            else if (!won) foreach (var s in ships) s.MoveLeft = 0;
             if (defender != null && world == null && defenders.Count > 0) PushNews(name + " of " + me.Name + " engages " + defender.Name + (won ? " and holds the field." : " and is broken."));
             _store.Save();
             return won ? ActionResult.Win("Victory", text.ToString().Trim()) : new ActionResult { Ok = false, Title = "Repulsed", Text = text.ToString().Trim() };

@@ -79,7 +79,7 @@ public sealed class CyberNeonDoor : IDoorModule
             else if(k=='P') lock(Gate) r=eng.EnterSewers(me);
             else if(k=='S') r=await Shop(t,eng,me,ct);
             else if(k=='D') r=await Doc(t,eng,me,ct);
-            else if(k=='H') lock(Gate) r=eng.BuyHome(me);
+            else if(k=='H') r=await Home(t,eng,me,ct);
             else if(k=='L') lock(Gate) r=eng.LevelUp(me);
             else if(k=='N') { List<string> news; lock(Gate) news=eng.G.News.Take(12).Select(n=>n.When.ToLocalTime().ToString("MM-dd")+"  "+n.Text).ToList(); foreach(var n in news) await t.WriteLineAsync("@X08  "+n,ct); await t.PauseAsync(ct); }
             // Unmapped keys leave r null, so nothing is shown and the menu simply redraws.
@@ -150,6 +150,17 @@ public sealed class CyberNeonDoor : IDoorModule
         var rank=await AskInt(t,"rank",ct); if(rank==null||cat.Length==0)return null;
         ActionResult r; lock(Gate) r=eng.BuyItem(me,cat,rank.Value);
         return r;
+    }
+
+    private static async Task<ActionResult?> Home(IDoorTerminal t,GameEngine eng,Character me,CancellationToken ct)
+    {
+        // Tricks offered at a new title wait here; with none waiting, Home Base sells the next home.
+        List<StreetTrick> offer; lock(Gate) offer=(me.PendingTricks??new List<StreetTrick>()).ToList();
+        if(offer.Count==0) { ActionResult r; lock(Gate) r=eng.BuyHome(me); return r; }
+        for(int i=0;i<offer.Count;i++) await t.WriteLineAsync($"    @X0C{i+1}  @X0F{offer[i].Name}  @X08{offer[i].Buff} +{offer[i].Power}  @X07{offer[i].Summary}",ct);
+        var n=await AskInt(t,"trick #",ct); if(n==null||n<1||n>offer.Count)return null;
+        ActionResult r2; lock(Gate) r2=eng.LearnTrick(me,offer[n.Value-1].Name);
+        return r2;
     }
 
     private static async Task<ActionResult?> Doc(IDoorTerminal t,GameEngine eng,Character me,CancellationToken ct)

@@ -114,7 +114,7 @@ public sealed class QuestDoor : IDoorModule
             else if (k == 'D') await DungeonLoop(t, hall, me, ct);
             else if (k == 'K') outcome = await Market(t, hall, me, ct);
             else if (k == 'T') lock (DoorShell.Gate) outcome = hall.TempleHeal(me);
-            else if (k == 'I') lock (DoorShell.Gate) outcome = hall.InnRest(me);
+            else if (k == 'I') lock (DoorShell.Gate) outcome = me.StrongholdLevel >= 1 ? hall.Heal(me) : hall.InnRest(me);
             else if (k == 'S') lock (DoorShell.Gate) outcome = hall.BuyStronghold(me);
             else if (k == 'X') lock (DoorShell.Gate) outcome = hall.LevelUp(me);
             else if (k == 'R') await RoadLoop(t, hall, road, me, ct);
@@ -187,15 +187,13 @@ public sealed class QuestDoor : IDoorModule
             if (here.Chapel) menu += "  [C]hapel";
             if (here.Market) menu += "  [K] stall";
             await t.WriteLineAsync(
-                "@X0B  [N/E/S/W]  [L]ook  [W]ait" + menu + "  [H]all",
+                "@X0B  [N/E/S/W]  [L]ook  w[A]it" + menu + "  [H]all",
                 ct);
             await t.WriteAsync("@X07  road> ", ct);
             var k = await DoorShell.Key(t, ct);
             if (k == 'H') return;
 
             MedievalQuest.ActionResult? outcome = null;
-            // W is matched as west before the Wait branch, so the Wait branch below is never
-            // reached by that key.
             if (k is 'N' or 'E' or 'S' or 'W')
             {
                 lock (DoorShell.Gate)
@@ -205,7 +203,7 @@ public sealed class QuestDoor : IDoorModule
             {
                 lock (DoorShell.Gate) outcome = road.Look(me);
             }
-            else if (k == 'W')
+            else if (k == 'A')
             {
                 lock (DoorShell.Gate) outcome = road.Wait(me);
             }
