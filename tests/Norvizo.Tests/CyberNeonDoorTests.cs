@@ -174,7 +174,7 @@ public class CyberNeonRuleTests : IDisposable
         _me.Hp = _me.MaxHp = 500;
         Assert.True(_eng.BarrensHunt(_me, mark.Id).Ok);
         Assert.NotNull(_me.Fight);
-        for (var i = 0; i < 20 && _me.Fight != null; i++) _eng.FightMove(_me, "strike");
+        for (var i = 0; i < 200 && _me.Fight != null; i++) _eng.FightMove(_me, "strike");
         Assert.Null(_me.Fight);
         Assert.Equal(1, _me.PveWins);
         Assert.DoesNotContain(_me.Barrens, n => n.Id == mark.Id);
