@@ -113,8 +113,7 @@ public sealed partial class BoardSession
         }
 
         var to = parent is null ? await AskAsync("To @X08(Enter for All)", ct, 30) : ShownFrom(area, parent);
-        var subject = parent is null ? await AskAsync("Subject", ct)
-            : parent.Subject.StartsWith("Re:", StringComparison.OrdinalIgnoreCase) ? parent.Subject : "Re: " + parent.Subject;
+        var subject = await SubjectAsync(parent?.Subject, ct);
         if (subject.Length == 0)
         {
             return;
@@ -366,6 +365,11 @@ public sealed partial class BoardSession
         }
     }
 
+    /// <summary>A new subject is asked for; a reply keeps one "Re: " in front of the subject it answers.</summary>
+    private async Task<string> SubjectAsync(string? answering, CancellationToken ct) =>
+        answering is null ? await AskAsync("Subject", ct)
+        : answering.StartsWith("Re:", StringComparison.OrdinalIgnoreCase) ? answering : "Re: " + answering;
+
     private async Task SendMailAsync(Netmail? replyTo, CancellationToken ct)
     {
         var to = replyTo is null ? Db.FindUser(await AskAsync("To handle", ct, 30)) : Db.GetUser(replyTo.FromUserId);
@@ -375,8 +379,7 @@ public sealed partial class BoardSession
             return;
         }
 
-        var subject = replyTo is null ? await AskAsync("Subject", ct)
-            : replyTo.Subject.StartsWith("Re:", StringComparison.OrdinalIgnoreCase) ? replyTo.Subject : "Re: " + replyTo.Subject;
+        var subject = await SubjectAsync(replyTo?.Subject, ct);
         if (subject.Length == 0)
         {
             return;
