@@ -35,6 +35,25 @@ public class QuestDoorTests
         throw new Xunit.Sdk.XunitException("The fight did not end.");
     }
 
+    /// <summary>A new caller makes a human warrior in a fresh door folder and steps back out to the door menu.</summary>
+    static async Task<Caller> NewHeroAsync(Board b, string handle, string name)
+    {
+        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
+        b.AddUser(handle, "pw", 50);
+        var c = await b.LogonAsync(handle, "pw");
+        c.Key('D');
+        c.Key('M');
+        await c.ExpectAsync("Name");
+        c.Line(name);
+        c.Key('M');
+        c.Line("1");
+        c.Line("1");
+        await c.ExpectAsync(name + ", Thrall Human Warrior");
+        Assert.Equal("hall>", await NextAsync(c));
+        c.Key('Z');
+        return c;
+    }
+
     static void Edit(Action<Character> change)
     {
         var store = new MedievalQuest.GameStore(Path.Combine(Folder, "quest"));
@@ -45,20 +64,8 @@ public class QuestDoorTests
     [Fact]
     public async Task PlayTheHallTheDungeonAndTheRoad()
     {
-        if (Directory.Exists(Folder)) Directory.Delete(Folder, true);
         using var b = new Board();
-        b.AddUser("Squire", "pw", 50);
-        var c = await b.LogonAsync("Squire", "pw");
-        c.Key('D');
-        c.Key('M');
-        await c.ExpectAsync("Name");
-        c.Line("Aldric");
-        c.Key('M');
-        c.Line("1");
-        c.Line("1");
-        await c.ExpectAsync("Aldric, Thrall Human Warrior");
-        Assert.Equal("hall>", await NextAsync(c));
-        c.Key('Z');
+        var c = await NewHeroAsync(b, "Squire", "Aldric");
         await c.ExpectAsync("Door (Q quits)");
         // A hardier knight with a full purse of turns, so that one session can try everything.
         Edit(ch => { ch.Turns = 60; ch.Hp = ch.MaxHp = 400; ch.Stats.Combat = ch.Stats.Strength = 25; });
@@ -156,6 +163,29 @@ public class QuestDoorTests
         c.Key('M');
         await c.ExpectAsync("Aldric  Human Warrior");
         await c.ExpectAsync("lvl 2");
+    }
+
+    [Fact]
+    public async Task AFallInTheHallClosesTheRoadForTheDay()
+    {
+        using var b = new Board();
+        var c = await NewHeroAsync(b, "Wren", "Wren");
+        await c.ExpectAsync("Door (Q quits)");
+        Edit(ch => { ch.Hp = 1; ch.Potion = null; });
+        await b.ReloadDoorsAsync(c);
+
+        c.Key('M');
+        c.Key('A');
+        var list = await c.ExpectAsync("challenger id");
+        c.Line(Regex.Match(list, @"^\s+([0-9a-f]{8})\s", RegexOptions.Multiline).Groups[1].Value);
+        var at = await NextAsync(c);
+        // With no vial at her belt she lands no blow, so the foe's first hit drops her.
+        for (var i = 0; i < 60 && at == "blow>"; i++) { c.Key('P'); at = await NextAsync(c); }
+        Assert.Contains("The Nortazo road is closed until tomorrow as well.", c.Pipe.Screen);
+        c.Key('R');
+        await c.ExpectAsync("road>");
+        c.Key('N');
+        await c.ExpectAsync("No road turns remain until tomorrow's bell.");
     }
 }
 

@@ -149,7 +149,7 @@ public sealed class QuestDoor : IDoorModule
                 // The null-forgiving operator only silences the compiler; the lookup can still
                 // yield null, which the next check handles.
                 me = hall.GetByUser(me.UserId)!;
-                if (me is not null) road.Touch(me);
+                if (me is not null) Fresh(road).Touch(me);
             }
 
             if (me is null) break;
@@ -197,23 +197,23 @@ public sealed class QuestDoor : IDoorModule
             if (k is 'N' or 'E' or 'S' or 'W')
             {
                 lock (DoorShell.Gate)
-                    outcome = road.Walk(me, char.ToLowerInvariant(k).ToString());
+                    outcome = Fresh(road).Walk(me, char.ToLowerInvariant(k).ToString());
             }
             else if (k == 'L')
             {
-                lock (DoorShell.Gate) outcome = road.Look(me);
+                lock (DoorShell.Gate) outcome = Fresh(road).Look(me);
             }
             else if (k == 'A')
             {
-                lock (DoorShell.Gate) outcome = road.Wait(me);
+                lock (DoorShell.Gate) outcome = Fresh(road).Wait(me);
             }
             else if (k == 'I')
             {
-                lock (DoorShell.Gate) outcome = road.TownRest(me);
+                lock (DoorShell.Gate) outcome = Fresh(road).TownRest(me);
             }
             else if (k == 'C')
             {
-                lock (DoorShell.Gate) outcome = road.Chapel(me);
+                lock (DoorShell.Gate) outcome = Fresh(road).Chapel(me);
             }
             else if (k == 'K')
             {
@@ -236,7 +236,7 @@ public sealed class QuestDoor : IDoorModule
         var rank = await DoorShell.AskInt(t, "rank", ct);
         if (rank is null) return null;
         lock (DoorShell.Gate)
-            return cat == "potion" ? road.BuyPotion(me, rank.Value) : road.BuyItem(me, cat, rank.Value);
+            return cat == "potion" ? Fresh(road).BuyPotion(me, rank.Value) : Fresh(road).BuyItem(me, cat, rank.Value);
     }
 
     private static async Task DungeonLoop(IDoorTerminal t, MedievalQuest.GameEngine hall,
@@ -391,7 +391,7 @@ public sealed class QuestDoor : IDoorModule
             MedievalQuest.ActionResult turn;
             lock (DoorShell.Gate)
                 turn = road is not null
-                    ? road.FightMove(me, move, extra)
+                    ? Fresh(road).FightMove(me, move, extra)
                     : hall.FightMove(me, move, extra);
             await Show(t, turn, ct);
             // If the character vanished mid-fight, the old object is kept; the loop then ends only
@@ -449,6 +449,13 @@ public sealed class QuestDoor : IDoorModule
             r = cat == "potion" ? hall.BuyPotion(me, rank.Value) : hall.BuyItem(me, cat, rank.Value);
         return r;
     }
+
+    /// <summary>
+    /// A collapse in the hall drains the road's turns by writing the road's file behind the shared
+    /// road store, so each road step, under the gate, reads that file again first. Road steps save
+    /// at once, so nothing of another caller's road is lost by the reload.
+    /// </summary>
+    private static Nortazo.GameEngine Fresh(Nortazo.GameEngine road) { _road!.Load(); return road; }
 
     private static Task Show(IDoorTerminal t, MedievalQuest.ActionResult r, CancellationToken ct) =>
         DoorShell.Result(t, r.Ok, r.Title, r.Text, r.Flavor, ct);
