@@ -163,6 +163,7 @@ public sealed class ScriptPipe : IBbsPipe
     public bool Disposed { get; private set; }
 
     public string Screen { get { lock (_out) return Pipe.Strip(_out.ToString()); } }
+    public string Raw { get { lock (_out) return _out.ToString(); } }
 
     /// <summary>ASCII, control keys included, goes as it is; the rest as CP437.</summary>
     public void Type(string text)

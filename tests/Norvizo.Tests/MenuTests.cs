@@ -165,5 +165,14 @@ public class MenuTests
         Assert.False(u.HotKeys);
         Assert.True(u.Expert);
         Assert.Equal("the lights flicker", Assert.Single(b.Db.FeedbackList()).Body);
+
+        c.Key('\r');
+        c.Line("S");
+        c.Line("A");
+        await c.ExpectAsync("NSI        off");
+        var plain = c.Pipe.Raw.Length;
+        c.Line("Q");
+        await c.ExpectAsync("Main (? help)");
+        Assert.DoesNotContain('\x1b', c.Pipe.Raw[plain..]);
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using Norvizo.Options;
 using Norvizo.Security;
@@ -408,8 +409,8 @@ WHERE id=$id",
         TimeBank = r.GetInt32(r.GetOrdinal("time_bank")),
         MinutesToday = r.GetInt32(r.GetOrdinal("minutes_today")),
         LastOnDate = r["last_on_date"] as string ?? "",
-        FirstOnUtc = DateTime.Parse((string)r["first_on"]),
-        LastOnUtc = DateTime.Parse((string)r["last_on"]),
+        FirstOnUtc = DateTime.Parse((string)r["first_on"], null, DateTimeStyles.RoundtripKind),
+        LastOnUtc = DateTime.Parse((string)r["last_on"], null, DateTimeStyles.RoundtripKind),
         Calls = r.GetInt32(r.GetOrdinal("calls")),
         Posts = r.GetInt32(r.GetOrdinal("posts")),
         Uploads = r.GetInt32(r.GetOrdinal("uploads")),
@@ -589,7 +590,7 @@ VALUES ($a,$fh,$fu,$to,$su,$bo,$po,$mid,$rid,0,$or)",
         ToName = r["to_name"] as string ?? "All",
         Subject = r["subject"] as string ?? "",
         Body = r["body"] as string ?? "",
-        PostedUtc = DateTime.Parse((string)r["posted"]),
+        PostedUtc = DateTime.Parse((string)r["posted"], null, DateTimeStyles.RoundtripKind),
         MsgId = r["msgid"] as string ?? "",
         ReplyId = r["replyid"] as string ?? "",
         Origin = r["origin"] as string ?? ""
@@ -634,7 +635,7 @@ VALUES ($fu,$tu,$fh,$th,$s,$b,$p,0)",
         ToHandle = r["to_handle"] as string ?? "",
         Subject = r["subject"] as string ?? "",
         Body = r["body"] as string ?? "",
-        PostedUtc = DateTime.Parse((string)r["posted"]),
+        PostedUtc = DateTime.Parse((string)r["posted"], null, DateTimeStyles.RoundtripKind),
         Read = r.GetInt32(r.GetOrdinal("read")) != 0
     };
 
@@ -695,7 +696,7 @@ VALUES ($fu,$tu,$fh,$th,$s,$b,$p,0)",
         ArtistId = r.GetInt32(2),
         Artist = r.GetString(3),
         AnsiBody = r["ansi"] as string ?? "",
-        UploadedUtc = DateTime.Parse((string)r["uploaded"]),
+        UploadedUtc = DateTime.Parse((string)r["uploaded"], null, DateTimeStyles.RoundtripKind),
         Views = r.GetInt32(r.GetOrdinal("views")),
         AreaId = HasCol(r, "area_id") ? r.GetInt32(r.GetOrdinal("area_id")) : 1
     };
@@ -714,7 +715,7 @@ VALUES ($fu,$tu,$fh,$th,$s,$b,$p,0)",
         while (rdr.Read()) list.Add(new GalleryComment
         {
             Id = rdr.GetInt32(0), PieceId = rdr.GetInt32(1), Handle = rdr.GetString(2),
-            Text = rdr.GetString(3), PostedUtc = DateTime.Parse((string)rdr["posted"])
+            Text = rdr.GetString(3), PostedUtc = DateTime.Parse((string)rdr["posted"], null, DateTimeStyles.RoundtripKind)
         });
         return list;
     });
@@ -751,7 +752,7 @@ VALUES ($fu,$tu,$fh,$th,$s,$b,$p,0)",
         Location = r["location"] as string ?? "",
         Phone = r["phone"] as string ?? "",
         AddedBy = r["added_by"] as string ?? "",
-        AddedUtc = DateTime.Parse((string)r["added"]),
+        AddedUtc = DateTime.Parse((string)r["added"], null, DateTimeStyles.RoundtripKind),
         Votes = r.GetInt32(r.GetOrdinal("votes"))
     };
 
@@ -786,7 +787,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
             Question = rdr.GetString(1),
             Options = System.Text.Json.JsonSerializer.Deserialize<List<string>>((string)rdr["options"]) ?? new(),
             CreatedBy = rdr.GetString(3),
-            CreatedUtc = DateTime.Parse((string)rdr["created"]),
+            CreatedUtc = DateTime.Parse((string)rdr["created"], null, DateTimeStyles.RoundtripKind),
             Closed = rdr.GetInt32(rdr.GetOrdinal("closed")) != 0
         });
         return list;
@@ -856,7 +857,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
         Description = r["description"] as string ?? "",
         Body = r["body"] as string ?? "",
         Uploader = r["uploader"] as string ?? "",
-        UploadedUtc = DateTime.Parse((string)r["uploaded"]),
+        UploadedUtc = DateTime.Parse((string)r["uploaded"], null, DateTimeStyles.RoundtripKind),
         Downloads = r.GetInt32(r.GetOrdinal("downloads"))
     };
 
@@ -958,7 +959,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
         while (rdr.Read()) list.Add(new Bulletin
         {
             Id = rdr.GetInt32(0), Title = rdr.GetString(1), Body = rdr.GetString(2),
-            CreatedUtc = DateTime.Parse((string)rdr["created"])
+            CreatedUtc = DateTime.Parse((string)rdr["created"], null, DateTimeStyles.RoundtripKind)
         });
         return list;
     });
@@ -982,7 +983,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
         while (rdr.Read()) list.Add(new OneLiner
         {
             Id = rdr.GetInt32(0), Handle = rdr.GetString(1), Text = rdr.GetString(2),
-            PostedUtc = DateTime.Parse((string)rdr["posted"])
+            PostedUtc = DateTime.Parse((string)rdr["posted"], null, DateTimeStyles.RoundtripKind)
         });
         list.Reverse();
         return list;
@@ -997,7 +998,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
         return rdr.Read() ? new OneLiner
         {
             Id = rdr.GetInt32(0), Handle = rdr.GetString(1), Text = rdr.GetString(2),
-            PostedUtc = DateTime.Parse((string)rdr["posted"])
+            PostedUtc = DateTime.Parse((string)rdr["posted"], null, DateTimeStyles.RoundtripKind)
         } : null;
     });
 
@@ -1013,7 +1014,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
         while (rdr.Read()) list.Add(new Feedback
         {
             Id = rdr.GetInt32(0), Handle = rdr.GetString(1), Body = rdr.GetString(2),
-            PostedUtc = DateTime.Parse((string)rdr["posted"]), Read = rdr.GetInt32(rdr.GetOrdinal("read")) != 0
+            PostedUtc = DateTime.Parse((string)rdr["posted"], null, DateTimeStyles.RoundtripKind), Read = rdr.GetInt32(rdr.GetOrdinal("read")) != 0
         });
         return list;
     });
@@ -1038,7 +1039,7 @@ VALUES ($n,$a,$s,$sw,$l,$p,$ab,$ad,0)",
         while (rdr.Read()) list.Add(new CallerLog
         {
             Id = rdr.GetInt32(0), Handle = rdr.GetString(1), Node = rdr.GetInt32(2),
-            OnUtc = DateTime.Parse((string)rdr["on_utc"]), Location = rdr["location"] as string ?? ""
+            OnUtc = DateTime.Parse((string)rdr["on_utc"], null, DateTimeStyles.RoundtripKind), Location = rdr["location"] as string ?? ""
         });
         return list;
     });
@@ -1273,7 +1274,7 @@ ON CONFLICT(key) DO UPDATE SET name=$n, min_sl=$s, enabled=$e, flags=$f",
         return rdr.Read() ? new Bulletin
         {
             Id = rdr.GetInt32(0), Title = rdr.GetString(1), Body = rdr.GetString(2),
-            CreatedUtc = DateTime.Parse((string)rdr["created"])
+            CreatedUtc = DateTime.Parse((string)rdr["created"], null, DateTimeStyles.RoundtripKind)
         } : null;
     });
 
@@ -1347,7 +1348,7 @@ WHERE id=$i",
         Id = r.GetInt32(0),
         Title = r.GetString(1),
         Body = r.GetString(2),
-        CreatedUtc = DateTime.Parse((string)r["created"])
+        CreatedUtc = DateTime.Parse((string)r["created"], null, DateTimeStyles.RoundtripKind)
     };
 
     public int AddNews(string title, string body) => Tx(c => InsertId(c,

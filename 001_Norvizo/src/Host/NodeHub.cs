@@ -42,13 +42,14 @@ public sealed class NodeHub
 
     public void Release(int node)
     {
-        _nodes.TryRemove(node, out _);
-        // Removing the source means the next session on this node number gets a fresh token from
-        // KickToken.
+        // Removing the source before the node is freed means the next session on this node number
+        // gets a fresh token from KickToken.
         if (_kicks.TryRemove(node, out var cts))
         {
             cts.Cancel();
         }
+
+        _nodes.TryRemove(node, out _);
     }
 
     public IReadOnlyList<NodeSnapshot> All() => _nodes.Values.OrderBy(n => n.Node).ToList();

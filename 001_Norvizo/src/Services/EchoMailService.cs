@@ -28,7 +28,7 @@ public sealed class EchoMailService
 
     /// <summary>
     /// Pack every local message posted since `since` in echomail areas into a
-    /// NeonNet toss (at most 500 messages read per area).
+    /// NeonNet toss.
     /// </summary>
     public EchoToss ExportSince(DateTime since)
     {
@@ -41,9 +41,7 @@ public sealed class EchoMailService
             return a.IsEcho;
         }))
         {
-            // Only the first 500 messages of each area are read before filtering by date, so a
-            // busy area can lose recent posts from the toss.
-            foreach (ForumMessage item in from x in _db.ListMessages(allArea.Id, 0, 500)
+            foreach (ForumMessage item in from x in _db.ListMessages(allArea.Id, 0, int.MaxValue)
                                           where x.PostedUtc >= since
                                           select x)
             {

@@ -77,9 +77,9 @@ public sealed class AnsiIo : Norvizo.Sdk.IDoorTerminal
     public async Task WriteAsync(string text, CancellationToken ct = default)
     {
         text = Paint(text);
-        // Each write ends with an attribute reset so colour never carries into the next write.
-        // Lines are counted from the painted text, where each CRLF holds one LF.
-        await _sock.WriteAsync(text + "\x1b[0m", ct);
+        // Each write ends with an attribute reset (ANSI callers only) so colour never carries into
+        // the next write. Lines are counted from the painted text, where each CRLF holds one LF.
+        await _sock.WriteAsync(text + ((User?.Ansi ?? true) ? "\x1b[0m" : ""), ct);
         LinesSincePause += text.Count(c => c == '\n');
     }
 
@@ -96,7 +96,7 @@ public sealed class AnsiIo : Norvizo.Sdk.IDoorTerminal
     {
         // A cleared screen starts a fresh page for MoreAsync.
         LinesSincePause = 0;
-        await _sock.WriteAsync("\x1b[2J\x1b[H", ct);
+        await _sock.WriteAsync(Paint("\x1b[2J\x1b[H"), ct);
     }
 
     // ------------------------------------------------------------------
