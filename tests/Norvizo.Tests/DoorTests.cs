@@ -58,6 +58,14 @@ public class DoorTests
         await c.ExpectAsync($"W/L {(won ? "1/0" : "0/1")}");
         Assert.Contains(b.Db.RecentLog(), l => l.Contains("Fighter left GRID WAR"));
         Assert.Contains("Fighter", b.Db.DoorGet("door:gridwar", "ghosts"));
+
+        c.Key('U');
+        c.Key('D');
+        await c.ExpectAsync("DEF 3");
+        c.Pipe.Dispose();
+        await c.EndedAsync();
+        Assert.Contains("\"Def\":3", b.Db.DoorGet($"door:gridwar:user:{b.Db.FindUser("Fighter")!.Id}", "sheet"));
+        Assert.Equal(100 + (won ? 25 : 0) - 80, Credits(b, "Fighter"));
     }
 
     [Fact]
