@@ -122,7 +122,7 @@ namespace MedievalQuest
 
         /// <summary>
         /// Turns another character into a foe. Values that FromStats derived are replaced by the
-        /// character's real stats, mana, armor, resistance, accuracy and weapon class. Spells are
+        /// character's real max hp, stats, mana, armor, resistance, accuracy and weapon class. Spells are
         /// copied so that changes during the fight do not touch the character's own list.
         /// </summary>
         public static FightState FromCharacter(string kind, Character t)
@@ -130,6 +130,7 @@ namespace MedievalQuest
             int gearPower = (t.Gear?.Weapon?.Power ?? 0) + (t.Gear?.Armor?.Power ?? 0);
             var fs = FromStats(kind, t.Name, t.ClassName, t.Level, t.Stats, t.Hp, gearPower);
             fs.FoeClass = t.ClassName;
+            fs.FoeMaxHp = t.MaxHp;
             fs.FoeStats = t.Stats.Clone();
             // Mana is clamped so a negative stored value cannot reach FoeCanCast or the regen
             // tick.
@@ -553,9 +554,9 @@ namespace MedievalQuest
             int maxHp = fromFoe ? c.MaxHp : f.FoeMaxHp;
             int hp = fromFoe ? c.Hp : f.FoeHp;
             int dmg = Rules.ApplyDamage(f1, f1, 1.0, true, armor, magRes, 0, hp * 100 < maxHp * 30, maxHp);
-            // A spell crit multiplies by 1.5 but is capped at 35% of the target's max hp. With max
-            // 40 and base 20, that gives min(14, 30) = 14.
-            if (Dice.D(20) == 20) dmg = Math.Min((int)Math.Round(maxHp * 0.35), Math.Max(1, (int)Math.Round(dmg * 1.5)));
+            // A spell crit multiplies by 1.5 but is capped at 35% of the target's max hp, and never
+            // lowers the damage. With max 40 and base 10, that gives min(14, 15) = 14.
+            if (Dice.D(20) == 20) dmg = Math.Max(dmg, Math.Min((int)Math.Round(maxHp * 0.35), Math.Max(1, (int)Math.Round(dmg * 1.5))));
             if (fromFoe) { c.Hp -= dmg; sb.Append("burns you for " + dmg + ". " + CombatFlavor.Spell()); return; }
             f.FoeHp -= dmg;
             sb.Append("burns them for " + dmg + ". " + CombatFlavor.Spell());

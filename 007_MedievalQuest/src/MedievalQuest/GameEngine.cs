@@ -668,7 +668,8 @@ public sealed class GameEngine
         // The copper check happens before the turn is spent. A hero short of coin keeps the turn.
         var spent = Spend(c, 1);
         if (spent != null && !spent.Ok) return spent;
-        c.Copper -= cost;
+        // An ill omen on that turn may have taken coin, so the purse never goes below zero.
+        c.Copper = Math.Max(0, c.Copper - cost);
         int beforeHp = c.Hp, beforeMana = c.Mana;
         c.Hp = Math.Min(c.MaxHp, c.Hp + halfHp);
         c.Mana = Math.Min(c.MaxMana, c.Mana + halfMana);
@@ -957,6 +958,7 @@ public sealed class GameEngine
             if (owner == null || !owner.Alive)
             {
                 Claim(c, d);
+                _store.Save();
                 return ActionResult.Win("Vacant", d.Name + " had no master. It is yours.", spent?.Flavor);
             }
             // This repeats the earlier busy check after Spend, because Spend can change state
@@ -1426,8 +1428,8 @@ public sealed class GameEngine
             int def = Combat.StrongholdDef(c);
             if (raidRoll > def)
             {
-                // A raid takes 5% to 10% of the hero's copper, always at least 1.
-                int loss = Math.Max(1, c.Copper * Dice.Range(5, 10) / 100);
+                // A raid takes 5% to 10% of the hero's copper, at least 1 but never more than the purse.
+                int loss = Math.Min(c.Copper, Math.Max(1, c.Copper * Dice.Range(5, 10) / 100));
                 c.Copper -= loss;
                 c.Hp = Math.Max(1, c.Hp - Dice.Range(3, 10));
                 string note = hunter.Name + " raided the stronghold. -" + Coin.Format(loss) + ".";
