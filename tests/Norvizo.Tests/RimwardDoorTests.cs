@@ -202,4 +202,21 @@ public class RimwardRuleTests
         me.SectorId = port.Id;
         Assert.Contains("already left this port today", _eng.Trade(me, "ore", true, 1).Text);
     }
+
+    [Fact]
+    public void DropsAndSiegesTakeOnlyWhatIsAboard()
+    {
+        var me = Me;
+        var planet = _eng.G.Planets.First(p => !_eng.GetSector(p.SectorId)!.Fed);
+        planet.OwnerId = 999;
+        me.SectorId = planet.SectorId;
+        me.Fighters = 0;
+        me.Gear.Mines = 0;
+        Assert.False(_eng.DropFighters(me, 5).Ok);
+        Assert.False(_eng.DropMines(me, 5).Ok);
+        Assert.Equal((0, 0), (_eng.GetSector(me.SectorId)!.Fighters, _eng.GetSector(me.SectorId)!.Mines));
+        me.Fighters = 3;
+        Assert.True(_eng.StartSiege(me).Ok);
+        Assert.Equal((0, 3), (me.Fighters, _eng.G.Sieges.Single().Fighters));
+    }
 }

@@ -526,7 +526,7 @@ namespace RimwardTrader
                 var msg = new System.Text.StringBuilder();
                 foreach (int hop in path)
                 {
-                    if (c.Watches < 1) break;
+                    if (c.Watches < 1) { msg.AppendLine("No watches left."); break; }
                     if (c.Avoid.Contains(hop))
                     {
                         msg.AppendLine("Avoid list stops you short of " + hop + ".");
@@ -686,7 +686,7 @@ namespace RimwardTrader
             var s = GetSector(c.SectorId);
             if (s == null) return ActionResult.Fail("Lost.");
             if (s.Fed) return ActionResult.Fail("Fedspace will not hold private fighters.");
-            // Called with no fighters aboard, this may allow a drop of 0 or fewer; see Dice.Clamp.
+            if (c.Fighters < 1) return ActionResult.Fail("No fighters aboard.");
             n = Dice.Clamp(n, 1, c.Fighters);
             // Only one owner may stack fighters in a sector. An empty foreign stack (0 fighters)
             // can be taken over.
@@ -723,6 +723,7 @@ namespace RimwardTrader
             GalaxyTick();
             var s = GetSector(c.SectorId);
             if (s == null || s.Fed) return ActionResult.Fail("Not here.");
+            if (c.Gear.Mines < 1) return ActionResult.Fail("No mines aboard.");
             n = Dice.Clamp(n, 1, c.Gear.Mines);
             // Same single-owner rule as fighter stacks.
             if (s.Mines > 0 && s.MineOwnerId != c.Id) return ActionResult.Fail("Foreign mines already sit here.");
@@ -739,7 +740,7 @@ namespace RimwardTrader
             // The watch is spent before the fight, whatever its outcome.
             if (c.Watches < 1) return ActionResult.Fail("No watches left.");
             var d = Get(targetId);
-            if (d == null || !d.Alive) return ActionResult.Fail("No such hull.");
+            if (d == null || !d.Alive || d.Id == c.Id) return ActionResult.Fail("No such hull.");
             if (d.SectorId != c.SectorId) return ActionResult.Fail("Not in this sector.");
             var s = GetSector(c.SectorId);
             if (s != null && s.Fed) return ActionResult.Fail("Fedspace. The cops would end you.");
@@ -986,9 +987,8 @@ namespace RimwardTrader
             if (c.Watches < 1) return ActionResult.Fail("No watches left.");
             if (G.Sieges.Any(z => z.PlanetId == p.Id)) return ActionResult.Fail("Already under siege.");
             c.Watches--;
-            // At least 5 fighters are sent even if fewer are aboard, which can leave the captain's
-            // count negative.
-            int send = Math.Max(5, c.Fighters / 2);
+            // Half the fighters aboard are sent, at least 5, but never more than are aboard.
+            int send = Math.Min(c.Fighters, Math.Max(5, c.Fighters / 2));
             c.Fighters -= send;
             G.Sieges.Add(new Siege
             {
@@ -1045,9 +1045,11 @@ namespace RimwardTrader
                     apply = () => c.Gear.Scanner = 3;
                     break;
                 case "mine":
+                    if (c.Gear.Mines >= 20) return ActionResult.Fail("Racks full.");
                     cost = 400; apply = () => { c.Gear.Mines = Math.Min(20, c.Gear.Mines + 1); };
                     break;
                 case "limpet":
+                    if (c.Gear.Limpets >= 20) return ActionResult.Fail("Racks full.");
                     cost = 250; apply = () => { c.Gear.Limpets = Math.Min(20, c.Gear.Limpets + 1); };
                     break;
                 case "holds":

@@ -93,9 +93,9 @@ public sealed class RimwardDoor : IDoorModule
             else if (cmd == 'T')
             {
                 string good = (await DoorShell.Ask(t, "good ore/org/kit", 8, ct)).ToLowerInvariant();
-                bool sell = await t.YesNoAsync("Buy from port", true, ct);
+                bool buy = await t.YesNoAsync("Buy from port", true, ct);
                 int? qty = await DoorShell.AskInt(t, "qty", ct);
-                if (qty.HasValue) lock (DoorShell.Gate) r = eng.Trade(me, good, sell, qty.Value);
+                if (qty.HasValue) lock (DoorShell.Gate) r = eng.Trade(me, good, buy, qty.Value);
             }
             else if (cmd == 'A')
             {
