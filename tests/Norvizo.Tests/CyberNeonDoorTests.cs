@@ -182,4 +182,23 @@ public class CyberNeonRuleTests : IDisposable
         Assert.Equal("Edgerunner", Titles.For(50));
         Assert.Equal(_me.Skills.MeleeCombat, _me.Skills.Get("melee combat"));
     }
+
+    [Fact]
+    public void AChallengerWhoWinsALiveTurfDuelTakesTheDistrict()
+    {
+        Assert.True(_eng.Create(2, "h", "Holder", "Male", "Decker").Ok);
+        var holder = _eng.GetByUser(2)!;
+        _eng.Touch(_me);
+        _eng.Touch(holder);
+        var turf = _eng.G.Districts.First();
+        turf.ControllerId = holder.Id;
+        holder.Hp = 1;
+        _me.Hp = _me.MaxHp = 5000;
+        Assert.Equal("Live turf", _eng.DistrictFight(_me, turf.Id).Title);
+        var duel = _eng.G.Duels.Single();
+        for (var i = 0; i < 200 && duel.Live; i++)
+            _eng.DuelMove(duel.WhoseId == _me.Id ? _me : holder, duel.Id, "strike");
+        Assert.False(duel.Live);
+        Assert.Equal((1, _me.Id), (_me.PvpWins, turf.ControllerId));
+    }
 }

@@ -649,7 +649,7 @@ namespace CyberNeonStories
             {
                 last = FightPc(a, b, false, AutoMove(a), guard + 1);
                 if (last != null) log.AppendLine(last.Text.Trim());
-                if (guard >= 200)
+                if (guard >= 200 && a.PvpWins == aw && b.PvpWins == bw)
                 {
                     log.AppendLine("The rain does not stop. Both of you start to bleed from the wait.");
                     // Once the round guard runs out, the side with lower HP loses. On equal HP, a

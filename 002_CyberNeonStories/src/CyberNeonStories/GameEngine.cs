@@ -1063,7 +1063,7 @@ namespace CyberNeonStories
             var target = Get(targetId);
             if (target == null || target.Id == c.Id || !target.Alive) return ActionResult.Fail("No such runner.");
             // A shield lasts through the day it expires on.
-            if (target.PvpShieldUntil.HasValue && target.PvpShieldUntil.Value.Date > DateTime.Now.Date)
+            if (target.PvpShieldUntil.HasValue && target.PvpShieldUntil.Value.Date >= DateTime.Now.Date)
                 return ActionResult.Fail("The Cage still covers them until dawn.");
             if (LiveDuelOf(target) != null) return ActionResult.Fail("They are already in the cage.");
             ActionResult spent = Spend(c, 2);
@@ -1116,19 +1116,21 @@ namespace CyberNeonStories
                 return ActionResult.Win("They are gone", "The other runner is no longer in the chronicle.", "");
             }
             if (d.Turn < 1) d.Turn = 1;
+            int wins = c.PvpWins;
             ActionResult r = Combat.FightPc(c, foe, true, move, d.Turn);
             d.Log.Add(r.Text.Trim());
             d.LastActUtc = DateTime.UtcNow;
-            if (c.Hp <= 0 || foe.Hp <= 0)
+            // FinishPvp leaves the fallen runner on their feet, so a won blow shows in the win count.
+            if (c.PvpWins > wins || c.Hp <= 0 || foe.Hp <= 0)
             {
                 d.Live = false;
                 var win = c.Hp > 0 ? c : foe;
                 var lose = c.Hp > 0 ? foe : c;
                 LedgerInk.Write(G, "pvp", win.UserId, win.Name, lose.UserId, "u" + lose.UserId, lose.Name);
-                if (d.DistrictId > 0 && win.Id == c.Id)
+                if (d.DistrictId > 0 && win.Id == d.AttackerId)
                 {
                     var dist = G.Districts.FirstOrDefault(x => x.Id == d.DistrictId);
-                    if (dist != null) { Claim(c, dist); d.Log.Add(c.Name + " seizes " + dist.Name + "."); }
+                    if (dist != null) { Claim(win, dist); d.Log.Add(win.Name + " seizes " + dist.Name + "."); }
                 }
                 G.News.Insert(0, new NewsItem { Text = (d.DistrictId > 0 ? "Turf: " : "Arena: ") + (c.Hp > 0 ? c.Name : foe.Name) + " remains standing." });
                 _store.Save();
@@ -1279,7 +1281,7 @@ namespace CyberNeonStories
             {
                 if (c.LastDistrictPvpDate?.Date == DateTime.Now.Date) return ActionResult.Fail("One contest for turf per night.");
                 var holder = Get(d.ControllerId.Value);
-                if (holder != null && holder.PvpShieldUntil.HasValue && holder.PvpShieldUntil.Value.Date > DateTime.Now.Date)
+                if (holder != null && holder.PvpShieldUntil.HasValue && holder.PvpShieldUntil.Value.Date >= DateTime.Now.Date)
                     return ActionResult.Fail("The Cage still covers them until dawn.");
                 if (holder != null && holder.Alive && LiveDuelOf(holder) != null) return ActionResult.Fail("They are already in the cage.");
                 ActionResult spent = Spend(c, 1);
@@ -1289,6 +1291,7 @@ namespace CyberNeonStories
                 if (holder == null || !holder.Alive)
                 {
                     Claim(c, d);
+                    _store.Save();
                     return ActionResult.Win("Vacant", "The throne was empty. " + d.Name + " is yours.", spent != null ? spent.Flavor : null);
                 }
                 c.LastDistrictPvpDate = DateTime.Now.Date;
