@@ -141,6 +141,16 @@ public class DoorTests
         c.Key('Q');
         await c.ExpectAsync("credits 60");
         Assert.Equal(60, Credits(b, "Shopper"));
+
+        c.Key('D');
+        c.Key('N');
+        c.Key('B');
+        c.Line("3");
+        await c.ExpectAsync("Installed");
+        c.Pipe.Dispose();
+        await c.EndedAsync();
+        Assert.Equal(0, Credits(b, "Shopper"));
+        Assert.Contains("Syn-Lungs", b.Db.DoorGet($"door:nightmarket:user:{b.Db.FindUser("Shopper")!.Id}", "pack"));
     }
 
     [Fact]
