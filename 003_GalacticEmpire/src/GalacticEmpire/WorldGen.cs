@@ -192,7 +192,7 @@ namespace GalacticEmpire
                 Id = g.NextShipId++,
                 EmpireId = empireId,
                 ClassName = sp.ClassName,
-                Name = sp.ClassName + " " + g.NextShipId,
+                Name = sp.ClassName + " " + (g.NextShipId - 1),
                 X = x, Y = y,
                 Speed = sp.Speed,
                 Endurance = sp.Endurance,
