@@ -122,8 +122,8 @@ namespace MedievalQuest
 
         /// <summary>
         /// Turns another character into a foe. Values that FromStats derived are replaced by the
-        /// character's real max hp, stats, mana, armor, resistance, accuracy and weapon class. Spells are
-        /// copied so that changes during the fight do not touch the character's own list.
+        /// character's real max hp, stats, mana, armor, resistance, accuracy and weapon class.
+        /// Spells are copied so that changes during the fight do not touch the character's own list.
         /// </summary>
         public static FightState FromCharacter(string kind, Character t)
         {

@@ -1428,7 +1428,8 @@ public sealed class GameEngine
             int def = Combat.StrongholdDef(c);
             if (raidRoll > def)
             {
-                // A raid takes 5% to 10% of the hero's copper, at least 1 but never more than the purse.
+                // A raid takes 5% to 10% of the hero's copper, at least 1 but never more than the
+                // purse.
                 int loss = Math.Min(c.Copper, Math.Max(1, c.Copper * Dice.Range(5, 10) / 100));
                 c.Copper -= loss;
                 c.Hp = Math.Max(1, c.Hp - Dice.Range(3, 10));
