@@ -188,7 +188,7 @@ CREATE TABLE IF NOT EXISTS file_dls (
             // Seed the menu ACL table from this build's command keys.
             foreach (var (key, name) in Access.MenuCommands)
                 Exec(c, "INSERT INTO menu_acl (key, name, min_sl, enabled)\nVALUES ($k,$n,$sl,1)\nON CONFLICT(key) DO NOTHING",
-                    ("$k", key.ToString()), ("$n", name), ("$sl", 20));
+                    ("$k", key.ToString()), ("$n", name), ("$sl", Access.Member));
 
             // The single seeded area becomes id 1 in an empty table. That matches the DEFAULT 1 on
             // gallery.area_id and the fallback in AddGallery and MapPiece.

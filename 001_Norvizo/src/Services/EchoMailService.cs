@@ -12,11 +12,10 @@ namespace Norvizo.Services;
 /// origin addresses) but carries the packets as JSON over authenticated
 /// HTTP between configured peer nodes.
 /// </summary>
-
 public sealed class EchoMailService
 {
-    private BbsDb _db;
-    private IHttpClientFactory _httpFactory;
+    private readonly BbsDb _db;
+    private readonly IHttpClientFactory _httpFactory;
     private readonly BbsOptions _opt;
 
     public EchoMailService(BbsDb db, IOptions<BbsOptions> opt, IHttpClientFactory http)
@@ -32,30 +31,25 @@ public sealed class EchoMailService
     /// </summary>
     public EchoToss ExportSince(DateTime since)
     {
-        EchoToss toss = new EchoToss
+        var toss = new EchoToss
         {
             Origin = _opt.FtnAddress
         };
-        foreach (MessageArea allArea in _db.Areas(255).Where(delegate(MessageArea a)
+        foreach (var area in _db.Areas(Access.Admin).Where(a => a.IsEcho))
         {
-            return a.IsEcho;
-        }))
-        {
-            foreach (ForumMessage item in from x in _db.ListMessages(allArea.Id, 0, int.MaxValue)
-                                          where x.PostedUtc >= since
-                                          select x)
+            foreach (var m in _db.ListMessages(area.Id, 0, int.MaxValue).Where(m => m.PostedUtc >= since))
             {
                 toss.Packets.Add(new EchoPacket
                 {
-                    EchoTag = allArea.EchoTag,
-                    MsgId = item.MsgId,
-                    ReplyId = item.ReplyId,
-                    From = item.FromHandle,
-                    To = item.ToName,
-                    Subject = item.Subject,
-                    Body = item.Body,
-                    PostedUtc = item.PostedUtc,
-                    Origin = (string.IsNullOrEmpty(item.Origin) ? _opt.FtnAddress : item.Origin)
+                    EchoTag = area.EchoTag,
+                    MsgId = m.MsgId,
+                    ReplyId = m.ReplyId,
+                    From = m.FromHandle,
+                    To = m.ToName,
+                    Subject = m.Subject,
+                    Body = m.Body,
+                    PostedUtc = m.PostedUtc,
+                    Origin = string.IsNullOrEmpty(m.Origin) ? _opt.FtnAddress : m.Origin
                 });
             }
         }
@@ -69,8 +63,8 @@ public sealed class EchoMailService
     /// </summary>
     public int Import(EchoToss toss)
     {
-        int num = 0;
-        foreach (EchoPacket packet in toss.Packets)
+        int imported = 0;
+        foreach (var packet in toss.Packets)
         {
             // Blank MsgIds can't be deduplicated, so such packets are dropped rather than risk
             // repeated imports.
@@ -78,30 +72,30 @@ public sealed class EchoMailService
             {
                 continue;
             }
-            MessageArea messageArea = _db.AreaByTag(packet.EchoTag);
-            if (messageArea != null)
+            var area = _db.AreaByTag(packet.EchoTag);
+            if (area != null)
             {
                 _db.PostMessage(new ForumMessage
                 {
-                    AreaId = messageArea.Id,
+                    AreaId = area.Id,
                     FromHandle = packet.From,
                     ToName = packet.To,
                     Subject = packet.Subject,
                     Body = packet.Body,
-                    PostedUtc = ((packet.PostedUtc == default(DateTime)) ? DateTime.UtcNow : packet.PostedUtc),
+                    PostedUtc = packet.PostedUtc == default ? DateTime.UtcNow : packet.PostedUtc,
                     MsgId = packet.MsgId,
-                    ReplyId = (packet.ReplyId ?? ""),
+                    ReplyId = packet.ReplyId ?? "",
                     Origin = packet.Origin
                 });
-                num++;
+                imported++;
             }
         }
         // Nothing is logged when a toss brings no new messages.
-        if (num > 0)
+        if (imported > 0)
         {
-            _db.Syslog($"NeonNet imported {num} from {toss.Origin}");
+            _db.Syslog($"NeonNet imported {imported} from {toss.Origin}");
         }
-        return num;
+        return imported;
     }
 
     /// <summary>
@@ -111,30 +105,28 @@ public sealed class EchoMailService
     /// </summary>
     public async Task PollPeersAsync(CancellationToken ct)
     {
-        HttpClient client = _httpFactory.CreateClient("neonnet");
+        var client = _httpFactory.CreateClient("neonnet");
         // Built once and sent unchanged to every peer; a seven-day window means each poll resends
         // posts the peer already holds, relying on MsgId dedup at the far end.
-        EchoToss outbound = ExportSince(DateTime.UtcNow.AddDays(-7.0));
-        foreach (EchoPeer peer in from p in _db.EchoPeers()
-                                  where !string.IsNullOrWhiteSpace(p.Url)
-                                  select p)
+        var outbound = ExportSince(DateTime.UtcNow.AddDays(-7));
+        foreach (var peer in _db.EchoPeers().Where(p => !string.IsNullOrWhiteSpace(p.Url)))
         {
             try
             {
-                using HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Post, peer.Url.TrimEnd('/') + "/neonnet/toss");
+                using var req = new HttpRequestMessage(HttpMethod.Post, peer.Url.TrimEnd('/') + "/neonnet/toss");
                 // Per-peer key wins; an empty or null peer key falls back to the node-wide NeonNet
                 // key, so every request carries some key header.
                 req.Headers.TryAddWithoutValidation("X-NeonNet-Key", string.IsNullOrEmpty(peer.SharedKey) ? _opt.NeonNet.SharedKey : peer.SharedKey);
                 req.Content = JsonContent.Create(outbound);
-                using HttpResponseMessage res = await client.SendAsync(req, ct);
+                using var res = await client.SendAsync(req, ct);
                 if (res.IsSuccessStatusCode)
                 {
-                    EchoToss echoToss = await res.Content.ReadFromJsonAsync<EchoToss>(ct);
-                    if (echoToss != null)
+                    var reply = await res.Content.ReadFromJsonAsync<EchoToss>(ct);
+                    if (reply != null)
                     {
                         // Only packets whose MsgId is new and whose echo tag is carried locally
                         // are stored, so a peer echoing back our own export imports nothing.
-                        Import(echoToss);
+                        Import(reply);
                     }
                 }
             }

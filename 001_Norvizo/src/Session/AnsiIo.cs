@@ -54,7 +54,7 @@ public sealed class AnsiIo : Norvizo.Sdk.IDoorTerminal
         // Before login there is no user record, so the full daily allowance is shown.
         if (User is null) return _opt.DailyMinutes;
         // Security 255 and above is reported as a flat 999 minutes, whatever has been used.
-        if (User.Security >= 255) return 999;
+        if (User.Security >= Access.Admin) return 999;
         // Minutes used are this session's whole minutes plus the minutes already logged today.
         // With 60 daily, 10 banked, 20 used today and 15 online, this leaves 60 + 10 - 35 = 25.
         int used = (int)(DateTime.UtcNow - ConnectedUtc).TotalMinutes + User.MinutesToday;

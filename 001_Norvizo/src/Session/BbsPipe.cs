@@ -8,7 +8,7 @@ namespace Norvizo.Session
     /// know which transport is in use.</summary>
     public enum StrokeKind
     {
-        Char,        // printable ASCII / extended char (Char + Value)
+        Char,        // printable ASCII / extended char (in Stroke.Char)
         Enter,       // Return
         Backspace,   // 0x08 or DEL
         Delete,      // forward delete
@@ -17,12 +17,12 @@ namespace Norvizo.Session
         PageUp, PageDown,
         Tab,
         // Control-key editor shortcuts (FSE style):
-        Save,        // ^SPACE
-        Abort,       // ^U
-        KillEol,     // ^V
-        KillLine,    // ^W
+        Save,        // ^S or ^Z
+        Abort,       // ^A or ESC ESC
+        KillEol,     // ^K
+        KillLine,    // ^Y
         InsertLine,  // ^N
-        Help,        // ^H
+        Help,        // ^G
         /// <summary>
         /// Readers return this for sequences they cannot map, so handlers can drop unknown input
         /// without a transport-specific case.
@@ -33,8 +33,8 @@ namespace Norvizo.Session
 
 namespace Norvizo.Host
 {
-    /// <summary>Unified BBS-side I/O. Telnet's <see cref="TelnetSession"/>
-    /// and SSH's Channel each implement this; callers don't care which
+    /// <summary>Unified BBS-side I/O. <see cref="TelnetSocket"/>
+    /// and <see cref="SshChannelPipe"/> each implement this; callers don't care which
     /// transport is in use, just reading / writing text and parsing a
     /// keystroke.</summary>
     public interface IBbsPipe : IDisposable

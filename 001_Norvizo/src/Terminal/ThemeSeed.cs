@@ -240,11 +240,11 @@ public static class ThemeSeed
             $"{M}  handle {K}~UN{M}  sl {G}~SL{M}  time {O}~TL{M}m  calls {X}~CS{M}  credits {G}~CC");
 
         yield return ("messages.ans",
-            Menu2(t, "MESSAGE BASES", "echomail + local",
+            TwoRowMenu(t, "MESSAGE BASES", "echomail + local",
                 $"{K}[A]{X}rea list   {K}[P]{X}ost   {K}[R]{X}ead   {K}[N]{X}ewscan   {K}[S]{X}can titles",
                 $"{K}[J]{X}ump #      {K}[K]{X}ill   {K}[E]{X}dit   {K}[T]{X}hread    {K}[Q]{X}uit to main"));
         yield return ("files.ans",
-            Menu1(t, "FILE BASES", "",
+            OneRowMenu(t, "FILE BASES", "",
                 $"{K}[A]{X}rea  {K}[L]{X}ist  {K}[V]{X}iew  {K}[U]{X}pload  {K}[D]{X}ownload  {K}[Q]{X}uit"));
         yield return ("doors.ans",
             $"@CL{F}╔════════════════════════════════════════════════════════════════════════════╗\r\n" +
@@ -256,10 +256,10 @@ public static class ThemeSeed
             $"{F}╚════════════════════════════════════════════════════════════════════════════╝\r\n" +
             $"{M}  /who  /join name  /me  /msg handle  /quit");
         yield return ("gallery.ans",
-            Menu1(t, "ANSI GALLERY", "",
+            OneRowMenu(t, "ANSI GALLERY", "",
                 $"{K}[L]{X}ist  {K}[V]{X}iew  {K}[C]{X}omment  {K}[U]{X}pload  {K}[D]{X}elete  {K}[Q]{X}uit"));
         yield return ("email.ans",
-            Menu1(t, "NETMAIL", "",
+            OneRowMenu(t, "NETMAIL", "",
                 $"{K}[R]{X}ead inbox  {K}[S]{X}end  {K}[K]{X}ill  {K}[Q]{X}uit"));
         // Keep "[C]onfig" in this screen. Ensure treats a sysop.ans without "[C]" as stale and
         // rewrites it on every start.
@@ -289,7 +289,7 @@ public static class ThemeSeed
             $"{M}  Menu theme: {K}S{M}ettings then {K}T{M}heme. Default is Cyberpunk.\r\n");
     }
 
-    static string Menu1(ThemeSkin t, string title, string tag, string row1)
+    static string OneRowMenu(ThemeSkin t, string title, string tag, string row1)
     {
         string tg = string.IsNullOrEmpty(tag) ? "" : $" {t.M}» {t.X}{tag}";
         return $"@CL{t.F}╔════════════════════════════════════════════════════════════════════════════╗\r\n" +
@@ -298,7 +298,7 @@ public static class ThemeSeed
                $"{t.F}║ {row1}            {t.F}║\r\n{t.F}╚════════════════════════════════════════════════════════════════════════════╝";
     }
 
-    static string Menu2(ThemeSkin t, string title, string tag, string row1, string row2)
+    static string TwoRowMenu(ThemeSkin t, string title, string tag, string row1, string row2)
     {
         return $"@CL{t.F}╔════════════════════════════════════════════════════════════════════════════╗\r\n" +
                $"{t.F}║ {t.T}OBLIVION/3 {t.M}» {t.X}{title} {t.M}» {t.X}{tag}                         {t.F}║\r\n" +
