@@ -395,8 +395,8 @@ namespace CyberNeonStories
                 line += " Critical — both dice 10. Armor does not count. " + CombatFlavor.CritHit();
                 // Only a crit triggers the mortal check. It can zero the foe's HP even when the
                 // damage left some.
-                string morrt = MortalNpc(f, dmg);
-                if (!string.IsNullOrEmpty(morrt)) line += " " + morrt;
+                string mort = MortalNpc(f, dmg);
+                if (!string.IsNullOrEmpty(mort)) line += " " + mort;
             }
             return line;
         }

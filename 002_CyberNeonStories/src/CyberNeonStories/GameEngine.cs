@@ -1049,7 +1049,7 @@ namespace CyberNeonStories
             if (d == null) return;
             // A duel that has never had a move falls back to its start time. More than three
             // minutes idle ends it as a forfeit.
-            var last = d.LastActUtc == default(DateTime) ? d.StartedUtc : d.LastActUtc;
+            var last = d.LastActUtc == default ? d.StartedUtc : d.LastActUtc;
             if ((DateTime.UtcNow - last).TotalMinutes <= 3) return;
             ForfeitDuel(d, "They wandered off. The pit claims them.");
         }

@@ -1,4 +1,3 @@
-using CyberNeonStories;
 using Newtonsoft.Json;
 using System.IO;
 namespace CyberNeonStories

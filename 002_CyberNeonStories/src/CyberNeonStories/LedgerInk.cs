@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CyberNeonStories;
 
 namespace CyberNeonStories
 {

@@ -37,7 +37,7 @@ public sealed class CyberNeonDoor : IDoorModule
             // The character is read back from the engine rather than built locally, so the main
             // loop sees what the engine stored. If GetByUser still returns null, the loop exits on
             // its first pass.
-            lock(Gate) me=eng.GetByUser(ctx.User.Id); made=null;
+            lock(Gate) me=eng.GetByUser(ctx.User.Id);
         }
         while(!ct.IsCancellationRequested)
         {
