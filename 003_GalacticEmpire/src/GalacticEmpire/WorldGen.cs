@@ -95,8 +95,8 @@ namespace GalacticEmpire
             int pirateFleets = Grid.Size <= 25 ? 3 : Grid.Size <= 50 ? 5 : Grid.Size <= 100 ? 8 : 14;
             int minorHouses = Grid.Size <= 25 ? 3 : Grid.Size <= 50 ? 5 : Grid.Size <= 100 ? 10 : 16;
 
-            int ph, py;
-            Grid.Unpack(EmptyPick(), out ph, out py);
+            int hx, hy;
+            Grid.Unpack(EmptyPick(), out hx, out hy);
             var pirate = new Empire
             {
                 Id = g.NextEmpireId++,
@@ -104,7 +104,7 @@ namespace GalacticEmpire
                 Name = "Corsair Clans",
                 NpcKind = "pirate",
                 Tech = 8,
-                HomeX = ph, HomeY = py,
+                HomeX = hx, HomeY = hy,
                 Credits = 200,
                 LastResetDate = DateTime.Now.Date,
                 Alive = true
@@ -141,7 +141,7 @@ namespace GalacticEmpire
             for (int k = 0; k < picks.Count; k++)
             {
                 var pl = picks[k];
-                var inh = new Empire
+                var house = new Empire
                 {
                     Id = g.NextEmpireId++,
                     UserId = 0,
@@ -156,27 +156,27 @@ namespace GalacticEmpire
                 };
                 // The planet is owned before the empire is added, so the fleet and ship ids must
                 // be taken from g's counters in this order.
-                pl.OwnerId = inh.Id;
+                pl.OwnerId = house.Id;
                 pl.Starbase = Dice.NextDouble() < 0.4 ? 1 : 0;
                 pl.Resources = pl.Quality / 3;
-                RevealAround(inh, pl.X, pl.Y, 4);
+                RevealAround(house, pl.X, pl.Y, 4);
                 var fl = new Fleet
                 {
                     Id = g.NextFleetId++,
-                    EmpireId = inh.Id,
-                    Name = inh.Name + " Watch",
+                    EmpireId = house.Id,
+                    Name = house.Name + " Watch",
                     X = pl.X, Y = pl.Y,
                     Guard = true
                 };
                 foreach (var cls in new[]{"Scout","Corvette"})
                 {
-                    var s = MakeShip(g, inh.Id, cls, pl.X, pl.Y);
+                    var s = MakeShip(g, house.Id, cls, pl.X, pl.Y);
                     s.FleetId = fl.Id;
                     fl.ShipIds.Add(s.Id);
                 }
-                inh.HomeFleetId = fl.Id;
+                house.HomeFleetId = fl.Id;
                 g.Fleets.Add(fl);
-                g.Empires.Add(inh);
+                g.Empires.Add(house);
             }
         }
 

@@ -41,12 +41,11 @@ public sealed class EmpireDoor : IDoorModule
         if (me is null)
         {
             await DoorShell.Banner(t, "GALACTIC EMPIRE", "raise a flag", ct);
-            string? name, world;
-            name = await DoorShell.Ask(t, "Empire name", 25, ct);
+            var name = await DoorShell.Ask(t, "Empire name", 25, ct);
             // Names under 3 characters fall back to the user's handle, and a short world name
             // becomes the empire name plus " Prime".
             if (name.Length < 3) name = ctx.User.Handle;
-            world = await DoorShell.Ask(t, "Homeworld name", 25, ct);
+            var world = await DoorShell.Ask(t, "Homeworld name", 25, ct);
             if (world.Length < 3) world = name + " Prime";
             ActionResult found;
             lock (DoorShell.Gate)
@@ -89,8 +88,8 @@ public sealed class EmpireDoor : IDoorModule
                 case 'S': await ListHulls(t, eng, me, ct); await t.PauseAsync(ct); break;
                 case 'L':
                 {
-                    var lc = await DoorShell.Ask(t, "x y", 12, ct);
-                    if (!TryXY(lc, out int lx, out int ly)) { await t.WriteLineAsync("@X0C  Need coordinates like 12 44", ct); await t.PauseAsync(ct); break; }
+                    var coords = await DoorShell.Ask(t, "x y", 12, ct);
+                    if (!TryXY(coords, out int lx, out int ly)) { await t.WriteLineAsync("@X0C  Need coordinates like 12 44", ct); await t.PauseAsync(ct); break; }
                     await LookCell(t, eng, me, lx, ly, ct);
                     break;
                 }
@@ -98,8 +97,8 @@ public sealed class EmpireDoor : IDoorModule
                 {
                     var u = await PickUnit(t, eng, me, ct);
                     if (u == null) break;
-                    var txt = await DoorShell.Ask(t, "target x y", 12, ct);
-                    if (!TryXY(txt, out int tx, out int ty)) break;
+                    var coords = await DoorShell.Ask(t, "target x y", 12, ct);
+                    if (!TryXY(coords, out int tx, out int ty)) break;
                     // Move and attack share one unit picker and target prompt; the key only
                     // chooses which engine call runs. Unreadable coordinates drop back to the menu
                     // with no message.
@@ -154,7 +153,6 @@ public sealed class EmpireDoor : IDoorModule
             if (act != null)
             {
                 await Show(t, act, ct);
-                act = null;
             }
         }
         ctx.Host.Log($"{ctx.User.Handle} left Galactic Empire");
@@ -219,7 +217,7 @@ public sealed class EmpireDoor : IDoorModule
     {
         await ListHulls(t, eng, me, ct);
         await t.WriteLineAsync("@X08  kind ship or fleet, then id", ct);
-        String? kind = (await DoorShell.Ask(t, "kind", 8, ct)).ToLowerInvariant();
+        var kind = (await DoorShell.Ask(t, "kind", 8, ct)).ToLowerInvariant();
         int? id = await DoorShell.AskInt(t, "id", ct);
         if (id == null || (kind != "ship" && kind != "fleet")) return null;
         return (kind, id.Value);
@@ -230,7 +228,7 @@ public sealed class EmpireDoor : IDoorModule
         int? pid = await DoorShell.AskInt(t, "planet id", ct);
         if (pid == null) return null;
         await t.WriteLineAsync("@X08  order: ship  starbase  quality  tech  trade  citadel", ct);
-        String? kind = (await DoorShell.Ask(t, "order", 12, ct)).ToLowerInvariant();
+        var kind = (await DoorShell.Ask(t, "order", 12, ct)).ToLowerInvariant();
         // A hull class is asked for only on a "ship" order; other orders pass an empty class. The
         // order word goes to the engine as typed, lowercased.
         string cls = "";
