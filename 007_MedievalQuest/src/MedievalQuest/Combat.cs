@@ -108,8 +108,8 @@ namespace MedievalQuest
                 // Casters with no spells get three random-school spells of rising rank i +
                 // level/8, clamped to 1..20. Level 16 gives ranks 3, 4 and 5.
                 if (n.Spells == null || n.Spells.Count == 0)
-                    n.Spells = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(1, 3),
-                        i => WorldGen.MakeSpell(Dice.Pick(Catalogs.Schools), Math.Max(1, Math.Min(20, i + Math.Max(1, level) / 8)))));
+                    n.Spells = Enumerable.Range(1, 3)
+                        .Select(i => WorldGen.MakeSpell(Dice.Pick(Catalogs.Schools), Math.Max(1, Math.Min(20, i + Math.Max(1, level) / 8)))).ToList();
             }
             var fs = FromArena(n);
             fs.Kind = kind;
@@ -143,7 +143,7 @@ namespace MedievalQuest
             // A caster holding a ranged weapon stays ranged. Any other caster is treated as a
             // magic wielder.
             if (Catalogs.IsCaster(t.ClassName) && fs.FoeWclass != "ranged") fs.FoeWclass = "magic";
-            fs.FoeSpells = t.Spells != null ? System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(t.Spells, s => s != null), CopySpell)) : new System.Collections.Generic.List<Spell>();
+            fs.FoeSpells = t.Spells != null ? t.Spells.Where(s => s != null).Select(CopySpell).ToList() : new List<Spell>();
             // A caster with no usable spells still gets one bolt, so FoeIsCaster and PickFoeSpell
             // have something to cast.
             if (Catalogs.IsCaster(t.ClassName) && fs.FoeSpells.Count == 0) fs.FoeSpells.Add(DefaultBolt(t.Level));
@@ -258,7 +258,7 @@ namespace MedievalQuest
         {
             if (f.FoeSpells != null && f.FoeSpells.Count > 0)
             {
-                int min = System.Linq.Enumerable.Min(System.Linq.Enumerable.DefaultIfEmpty(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(f.FoeSpells, s => s != null), s => s.Mana), 4));
+                int min = f.FoeSpells.Where(s => s != null).Select(s => s.Mana).DefaultIfEmpty(4).Min();
                 return Math.Max(1, min);
             }
             return Rules.SpellMana(Math.Max(1, 1 + f.FoeLevel / 5));
@@ -277,7 +277,7 @@ namespace MedievalQuest
                 var boltOnly = DefaultBolt(f.FoeLevel);
                 return f.FoeMana >= boltOnly.Mana ? boltOnly : null;
             }
-            var affordable = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(all, s => s != null && s.Mana <= f.FoeMana));
+            var affordable = all.Where(s => s != null && s.Mana <= f.FoeMana).ToList();
             if (affordable.Count == 0)
             {
                 var boltOnly = DefaultBolt(f.FoeLevel);
@@ -287,13 +287,13 @@ namespace MedievalQuest
             // 20 does not.
             if (f.FoeMaxHp > 0 && f.FoeHp * 100 < f.FoeMaxHp * 40)
             {
-                var heal = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(affordable, s => s.Kind == "heal"), s => s.Power));
+                var heal = affordable.Where(s => s.Kind == "heal").OrderByDescending(s => s.Power).FirstOrDefault();
                 if (heal != null) return heal;
             }
-            var off = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(affordable, IsOffensiveSpell), s => s.Power));
+            var off = affordable.Where(IsOffensiveSpell).OrderByDescending(s => s.Power).FirstOrDefault();
             // When nothing affordable is offensive, the strongest affordable spell of any kind is
             // cast.
-            if (off == null) off = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderByDescending(affordable, s => s.Power));
+            if (off == null) off = affordable.OrderByDescending(s => s.Power).First();
             return off;
         }
 
@@ -486,8 +486,8 @@ namespace MedievalQuest
                 sb.Append(name + " steels you. " + CombatFlavor.Technique());
                 return;
             }
-            int f0 = Math.Max(1, power + Dice.D(10) + c.Stats.Combat / 4 - NpcDef(f) / 3);
-            int d = Rules.ApplyDamage(f0, f0, 1.0, false, f.FoeArmor, f.FoeMagRes, 0, f.FoeHp * 100 < f.FoeMaxHp * 30, f.FoeMaxHp);
+            int raw = Math.Max(1, power + Dice.D(10) + c.Stats.Combat / 4 - NpcDef(f) / 3);
+            int d = Rules.ApplyDamage(raw, raw, 1.0, false, f.FoeArmor, f.FoeMagRes, 0, f.FoeHp * 100 < f.FoeMaxHp * 30, f.FoeMaxHp);
             f.FoeHp -= d;
             sb.Append(name + " lands for " + d + ". " + CombatFlavor.Technique());
         }
@@ -546,14 +546,14 @@ namespace MedievalQuest
             // Spell hit chance is not clamped like weapon swings, so it can reach 0 or 100.
             if (Dice.D(100) > chance) { sb.Append("the working misses (" + (int)Math.Round(chance) + "%). " + CombatFlavor.Spell()); return; }
             int baseP = sp.Power > 0 ? sp.Power : Rules.SpellPower(sp.Rank);
-            int f1 = fromFoe
+            int raw = fromFoe
                 ? Math.Max(1, baseP + Dice.D(8) + a.Magick / 4 - Def(c) / 3)
                 : Math.Max(1, baseP + Dice.D(8) + a.Magick / 4 - NpcDef(f) / 3);
             int armor = fromFoe ? Rules.PlayerArmor(c) : f.FoeArmor;
             int magRes = fromFoe ? Rules.PlayerMagRes(c) : f.FoeMagRes;
             int maxHp = fromFoe ? c.MaxHp : f.FoeMaxHp;
             int hp = fromFoe ? c.Hp : f.FoeHp;
-            int dmg = Rules.ApplyDamage(f1, f1, 1.0, true, armor, magRes, 0, hp * 100 < maxHp * 30, maxHp);
+            int dmg = Rules.ApplyDamage(raw, raw, 1.0, true, armor, magRes, 0, hp * 100 < maxHp * 30, maxHp);
             // A spell crit multiplies by 1.5 but is capped at 35% of the target's max hp, and never
             // lowers the damage. With max 40 and base 10, that gives min(14, 15) = 14.
             if (Dice.D(20) == 20) dmg = Math.Max(dmg, Math.Min((int)Math.Round(maxHp * 0.35), Math.Max(1, (int)Math.Round(dmg * 1.5))));
@@ -621,30 +621,30 @@ namespace MedievalQuest
             if (c.Turns < 1) return "no Quest turns remain. They cannot fall back.";
             if (c.Retainers == null || c.Retainers.Count == 0) return "no one stands with you.";
             foreach (var each in c.Retainers) Catalogs.FillRetainer(each);
-            var r2 = System.Linq.Enumerable.FirstOrDefault(c.Retainers, x => x.Id == retainerId && !x.Fled && x.Hp > 0)
-                     ?? System.Linq.Enumerable.FirstOrDefault(c.Retainers, x => !x.Fled && x.Hp > 0);
-            if (r2 == null) return "no one left to fall back.";
+            var ret = c.Retainers.FirstOrDefault(x => x.Id == retainerId && !x.Fled && x.Hp > 0)
+                     ?? c.Retainers.FirstOrDefault(x => !x.Fled && x.Hp > 0);
+            if (ret == null) return "no one left to fall back.";
             c.Turns--;
             int dr = Dice.D(20), df = Dice.D(20);
             // Retainer rolls 1d20 + Combat + Perception/2 against foe 1d20 + Combat + Agility/2.
             // Ties go to the retainer.
-            int r = dr + r2.Combat + r2.Perception / 2;
+            int r = dr + ret.Combat + ret.Perception / 2;
             int ff = df + (f.FoeStats?.Combat ?? 0) + (f.FoeStats?.Agility ?? 0) / 2;
             if (r >= ff)
             {
-                r2.Fled = true;
-                return r2.Name + " falls back (1d20+" + (r2.Combat + r2.Perception / 2) + " = " + r + " vs " + ff + "). They are out until the next fight. This costs your blow and 1 Quest turn (" + c.Turns + " left).";
+                ret.Fled = true;
+                return ret.Name + " falls back (1d20+" + (ret.Combat + ret.Perception / 2) + " = " + r + " vs " + ff + "). They are out until the next fight. This costs your blow and 1 Quest turn (" + c.Turns + " left).";
             }
             int dmg = Math.Max(1, Dice.D(8) + Math.Max(0, f.FoeStats?.Combat ?? 0) / 4);
-            r2.Hp = Math.Max(0, r2.Hp - dmg);
-            if (r2.Hp <= 0)
+            ret.Hp = Math.Max(0, ret.Hp - dmg);
+            if (ret.Hp <= 0)
             {
                 // A retainer cut down here is removed from the character for good, not just marked
                 // as fled.
-                c.Retainers.Remove(r2);
-                return r2.Name + " tries to fall back and fails (" + r + " vs " + ff + "). The foe cuts them down. Quest turns " + c.Turns + ".";
+                c.Retainers.Remove(ret);
+                return ret.Name + " tries to fall back and fails (" + r + " vs " + ff + "). The foe cuts them down. Quest turns " + c.Turns + ".";
             }
-            return r2.Name + " tries to fall back and fails (" + r + " vs " + ff + "). They take " + dmg + " (" + r2.Hp + "/" + r2.MaxHp + "). Quest turns " + c.Turns + ".";
+            return ret.Name + " tries to fall back and fails (" + r + " vs " + ff + "). They take " + dmg + " (" + ret.Hp + "/" + ret.MaxHp + "). Quest turns " + c.Turns + ".";
         }
 
         /// <summary>
@@ -655,21 +655,21 @@ namespace MedievalQuest
         {
             if (c.Retainers == null || c.Retainers.Count == 0) return null;
             foreach (var r in c.Retainers) Catalogs.FillRetainer(r);
-            var warm = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(c.Retainers, x => !x.Fled && x.Hp > 0));
+            var warm = c.Retainers.Where(x => !x.Fled && x.Hp > 0).ToList();
             if (warm.Count == 0) return null;
-            var r2 = warm[(Math.Max(1, f.Round) - 1) % warm.Count];
-            int part = Math.Max(1, r2.Combat + r2.Strength / 2 + Dice.D(8) - NpcDef(f) / 3);
+            var ret = warm[(Math.Max(1, f.Round) - 1) % warm.Count];
+            int part = Math.Max(1, ret.Combat + ret.Strength / 2 + Dice.D(8) - NpcDef(f) / 3);
             int dmg = Rules.ApplyDamage(part, part, 0.85, false, f.FoeArmor, f.FoeMagRes, 0, f.FoeHp * 100 < f.FoeMaxHp * 30, f.FoeMaxHp);
             f.FoeHp -= dmg;
-            var s = r2.Name + " the " + r2.Role + " strikes for " + dmg + ". " + CombatFlavor.Ally();
+            var s = ret.Name + " the " + ret.Role + " strikes for " + dmg + ". " + CombatFlavor.Ally();
             // While the foe lives, there is a 6% chance of a return blow. A retainer killed by it
             // is removed from the list.
             if (f.FoeHp > 0 && Dice.NextDouble() < 0.06)
             {
                 int rec = Math.Max(1, Dice.D(6) + Math.Max(0, f.FoeStats?.Combat ?? 0) / 5);
-                r2.Hp = Math.Max(0, r2.Hp - rec);
-                if (r2.Hp <= 0) { c.Retainers.Remove(r2); s += " The return blow kills " + r2.Name + "."; }
-                else s += " A return blow wounds " + r2.Name + " (" + r2.Hp + "/" + r2.MaxHp + ").";
+                ret.Hp = Math.Max(0, ret.Hp - rec);
+                if (ret.Hp <= 0) { c.Retainers.Remove(ret); s += " The return blow kills " + ret.Name + "."; }
+                else s += " A return blow wounds " + ret.Name + " (" + ret.Hp + "/" + ret.MaxHp + ").";
             }
             return s;
         }
@@ -725,15 +725,15 @@ namespace MedievalQuest
         public static Spell AutoSpell(Character c)
         {
             if (c?.Spells == null || c.Spells.Count == 0) return null;
-            var affordable = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(c.Spells, s => s != null && s.Mana <= c.Mana));
+            var affordable = c.Spells.Where(s => s != null && s.Mana <= c.Mana).ToList();
             if (affordable.Count == 0) return null;
             if (c.MaxHp > 0 && c.Hp * 100 < c.MaxHp * 40)
             {
-                var heal = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(affordable, s => s.Kind == "heal"), s => s.Power));
+                var heal = affordable.Where(s => s.Kind == "heal").OrderByDescending(s => s.Power).FirstOrDefault();
                 if (heal != null) return heal;
             }
-            var off = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderByDescending(System.Linq.Enumerable.Where(affordable, IsOffensiveSpell), s => s.Power));
-            if (off == null) off = System.Linq.Enumerable.First(System.Linq.Enumerable.OrderByDescending(affordable, s => s.Power));
+            var off = affordable.Where(IsOffensiveSpell).OrderByDescending(s => s.Power).FirstOrDefault();
+            if (off == null) off = affordable.OrderByDescending(s => s.Power).First();
             return off;
         }
     }

@@ -1649,8 +1649,8 @@ public sealed class GameEngine
         _store.Save();
     }
 
-    public bool AdminReset(int turns, int? lothTurns = null)
+    public bool AdminReset(int turns, int? roadTurns = null)
     {
-        return _store.ResetGame(turns, lothTurns);
+        return _store.ResetGame(turns, roadTurns);
     }
 }

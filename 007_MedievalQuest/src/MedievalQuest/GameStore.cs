@@ -41,13 +41,13 @@ public sealed class GameStore
     public void Save() => File.WriteAllText(Path,JsonConvert.SerializeObject(State,Formatting.Indented));
 
     /// <summary>Reforge the world. Also resets the sibling Nortazo save so nobody is mid-dungeon in a dead world.</summary>
-    public bool ResetGame(int turnsPerDay,int? lothTurnsPerDay=null)
+    public bool ResetGame(int turnsPerDay,int? roadTurnsPerDay=null)
     {
         // The new world is saved before the sibling reset, so a failed sibling reset still leaves
         // this world written.
         State=WorldGen.NewGame(turnsPerDay);
         Save();
-        return ResetNortazoIfPresent(lothTurnsPerDay);
+        return ResetNortazoIfPresent(roadTurnsPerDay);
     }
 
     public bool NortazoInstalled()
@@ -57,24 +57,24 @@ public sealed class GameStore
     }
 
     /// <summary>Sibling Nortazo folder next to this module's data folder, or a DesktopModules/Nortazo folder further up. False when neither exists.</summary>
-    bool NortazoPath(out string? lothDir,out string? lothFile)
+    bool NortazoPath(out string? roadDir,out string? roadFile)
     {
-        lothDir=null; lothFile=null;
-        var appData=System.IO.Path.GetDirectoryName(Path);
-        if(string.IsNullOrEmpty(appData))return false;
+        roadDir=null; roadFile=null;
+        var dataDir=System.IO.Path.GetDirectoryName(Path);
+        if(string.IsNullOrEmpty(dataDir))return false;
         // Looks for the sibling folder next to the data folder's parent directory.
-        var tenantWeb=Directory.GetParent(appData);
-        if(tenantWeb==null)return false;
-        lothDir=System.IO.Path.Combine(tenantWeb.FullName,"Nortazo");
-        lothFile=System.IO.Path.Combine(lothDir,"nortazo.json");
+        var doorsData=Directory.GetParent(dataDir);
+        if(doorsData==null)return false;
+        roadDir=System.IO.Path.Combine(doorsData.FullName,"Nortazo");
+        roadFile=System.IO.Path.Combine(roadDir,"nortazo.json");
         // Either the folder or the file is enough, so a folder with no save still counts as
         // present.
-        bool has=File.Exists(lothFile)||Directory.Exists(lothDir);
+        bool has=File.Exists(roadFile)||Directory.Exists(roadDir);
         if(!has)
         {
             // Fallback goes two levels above the parent and looks for DesktopModules/Nortazo.
-            // lothDir and lothFile still point at the sibling path in that case.
-            var siteRoot=tenantWeb.Parent?.Parent;
+            // roadDir and roadFile still point at the sibling path in that case.
+            var siteRoot=doorsData.Parent?.Parent;
             if(siteRoot!=null)
                 has=Directory.Exists(System.IO.Path.Combine(siteRoot.FullName,"DesktopModules","Nortazo"));
         }
@@ -87,13 +87,13 @@ public sealed class GameStore
         try
         {
             if(characterId<1)return false;
-            if(!NortazoPath(out var lothDir,out var lothFile))return false;
-            Directory.CreateDirectory(lothDir!);
-            var root=File.Exists(lothFile!)?JObject.Parse(File.ReadAllText(lothFile!)):new JObject();
+            if(!NortazoPath(out var roadDir,out var roadFile))return false;
+            Directory.CreateDirectory(roadDir!);
+            var root=File.Exists(roadFile!)?JObject.Parse(File.ReadAllText(roadFile!)):new JObject();
             if(root==null)return false;
             // A missing TurnsPerDay means 25. Zero or less means unmetered turns, so there is
             // nothing to drain and the call returns false.
-            var tpd=(int?)root["TurnsPerDay"]??25;
+            var tpd=(int?)root["TurnsPerDay"]??Nortazo.RoadClock.DefaultTurns;
             if(tpd<=0)return false;
             var trav=root["Travelers"] as JArray; if(trav==null){trav=new JArray();root["Travelers"]=trav;}
             JObject? e=null;
@@ -103,14 +103,14 @@ public sealed class GameStore
             if(e==null)
             {
                 // A character not yet listed is added at the fixed starting room with zero turns.
-                e=new JObject{["CharacterId"]=characterId,["RoomId"]="86,26",["Turns"]=0,["LastResetDate"]=today};
+                e=new JObject{["CharacterId"]=characterId,["RoomId"]=Nortazo.Atlas.Start,["Turns"]=0,["LastResetDate"]=today};
                 trav.Add(e);
             }
             else
             {
                 e["Turns"]=0;e["LastResetDate"]=today;
             }
-            File.WriteAllText(lothFile!,root.ToString(Formatting.Indented));
+            File.WriteAllText(roadFile!,root.ToString(Formatting.Indented));
             return true;
         }
         catch{return false;}
@@ -122,43 +122,43 @@ public sealed class GameStore
         try
         {
             if(characterId<1)return;
-            if(!NortazoPath(out var _,out var lothFile))return;
-            if(!File.Exists(lothFile!))return;
-            var root=JObject.Parse(File.ReadAllText(lothFile!));
+            if(!NortazoPath(out var _,out var roadFile))return;
+            if(!File.Exists(roadFile!))return;
+            var root=JObject.Parse(File.ReadAllText(roadFile!));
             if(root==null)return;
             var trav=root["Travelers"] as JArray; if(trav==null)return;
             // Walks backward so RemoveAt does not skip entries, and removes every duplicate for
             // the id.
             for(int i=trav.Count-1;i>=0;i--)
                 if(trav[i] is JObject e && (int?)e["CharacterId"]==characterId)trav.RemoveAt(i);
-            File.WriteAllText(lothFile!,root.ToString(Formatting.Indented));
+            File.WriteAllText(roadFile!,root.ToString(Formatting.Indented));
         }
         catch{}
     }
 
-    static int ClampLothTurns(int n)
+    static int ClampRoadTurns(int n)
     {
         // Only 0, 25, 50, 75 and 100 pass through; any other value becomes 25.
         foreach(var v in new[]{0,25,50,75,100}) if(n==v)return n;
-        return 25;
+        return Nortazo.RoadClock.DefaultTurns;
     }
 
     /// <summary>Reset Nortazo's per-day clock + travelers when a fresh world is forged, and adopt the siblings' new cadence.</summary>
-    bool ResetNortazoIfPresent(int? lothTurnsPerDay)
+    bool ResetNortazoIfPresent(int? roadTurnsPerDay)
     {
         try
         {
-            if(!NortazoPath(out var lothDir,out var lothFile))return false;
-            var n=ClampLothTurns(lothTurnsPerDay??25);
-            Directory.CreateDirectory(lothDir!);
+            if(!NortazoPath(out var roadDir,out var roadFile))return false;
+            var n=ClampRoadTurns(roadTurnsPerDay??Nortazo.RoadClock.DefaultTurns);
+            Directory.CreateDirectory(roadDir!);
             // Replaces the whole sibling save: all travelers and dungeons are dropped, and the new
             // history has a single entry.
-            var lothState=new
+            var roadState=new
             {
                 TurnsPerDay=n,AdoptTurnsPerDay=true,Travelers=Array.Empty<object>(),Dungeons=Array.Empty<object>(),
                 History=new[]{new{When=DateTime.UtcNow,Line=(n<=0?"The Quest chronicle began again. The road is unmetered.":$"The Quest chronicle began again. The road is {n} turns a day.")}}
             };
-            File.WriteAllText(lothFile!,JsonConvert.SerializeObject(lothState,Formatting.Indented));
+            File.WriteAllText(roadFile!,JsonConvert.SerializeObject(roadState,Formatting.Indented));
             return true;
         }
         catch{return false;}

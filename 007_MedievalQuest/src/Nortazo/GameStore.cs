@@ -50,7 +50,7 @@ public sealed class GameStore
         // Only fills the default of 25 turns per day when the player never chose a value and the
         // stored one is unusable (zero or negative). A value that was explicitly chosen is kept
         // even if it is zero.
-        if (!State.TurnsChosen && State.TurnsPerDay <= 0) State.TurnsPerDay = 25;
+        if (!State.TurnsChosen && State.TurnsPerDay <= 0) State.TurnsPerDay = RoadClock.DefaultTurns;
     }
 
     /// <summary>

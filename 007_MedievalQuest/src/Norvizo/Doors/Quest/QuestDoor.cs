@@ -29,18 +29,18 @@ public sealed class QuestDoor : IDoorModule
         await t.WriteLineAsync("@X08  Opening the chronicle (first run forges kits, spells, and the road)...", ct);
         MedievalQuest.GameEngine hall;
         Nortazo.GameEngine road;
-        MedievalQuest.GameStore store;
-        Nortazo.GameStore lstore;
+        MedievalQuest.GameStore hallStore;
+        Nortazo.GameStore roadStore;
         // Both stores and engines are taken under the shared gate because every session uses the
         // same stores; first-run generation of kits, spells and the road must not race another session.
         lock (DoorShell.Gate)
         {
-            store = _hall ??= new MedievalQuest.GameStore(DoorShell.Folder("quest"));
-            lstore = _road ??= new Nortazo.GameStore(DoorShell.Folder("Nortazo"));
-            hall = new MedievalQuest.GameEngine(store);
+            hallStore = _hall ??= new MedievalQuest.GameStore(DoorShell.Folder("quest"));
+            roadStore = _road ??= new Nortazo.GameStore(DoorShell.Folder("Nortazo"));
+            hall = new MedievalQuest.GameEngine(hallStore);
             // The road engine is handed the hall store as well, so road actions work on the same
             // characters the hall reads and writes.
-            road = new Nortazo.GameEngine(lstore, store);
+            road = new Nortazo.GameEngine(roadStore, hallStore);
         }
 
         MedievalQuest.Character? me;
