@@ -35,8 +35,8 @@ public static class Combat
     public static void ApplyLoss(Captain? c, double frac, System.Text.StringBuilder sb)
     {
         if (c is null) return;
-        int dF = Math.Max(0, (int)System.Math.Round(c.Fighters * frac));
-        int dS = Math.Max(0, (int)System.Math.Round(c.Shields * frac * 0.6));
+        int dF = Math.Max(0, (int)Math.Round(c.Fighters * frac));
+        int dS = Math.Max(0, (int)Math.Round(c.Shields * frac * 0.6));
         c.Fighters = Math.Max(0, c.Fighters - dF);
         c.Shields = Math.Max(0, c.Shields - dS);
         if (dF > 0 || dS > 0) sb.AppendLine($"{c.Name} loses {dF} fighters, {dS} shields.");

@@ -646,10 +646,10 @@ namespace RimwardTrader
                 if (mode != "B") return ActionResult.Fail("This port does not buy " + Catalogs.GoodLabel(good) + ".");
                 qty = Math.Min(qty, c.Cargo.Get(good));
                 if (qty < 1) return ActionResult.Fail("You hold none.");
-                int mk = s.Port.Cap(good) - s.Port.Qty(good);
+                int free = s.Port.Cap(good) - s.Port.Qty(good);
                 // Selling is capped by the port's free space, but at least 1 unit always sells,
                 // even into a full port.
-                qty = Math.Min(qty, Math.Max(1, mk));
+                qty = Math.Min(qty, Math.Max(1, free));
                 int take = Catalogs.Price(s.Port, good, false) * qty;
                 c.Credits += take;
                 c.Cargo.Add(good, -qty);

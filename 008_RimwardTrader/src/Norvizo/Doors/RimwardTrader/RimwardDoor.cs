@@ -36,10 +36,10 @@ public sealed class RimwardDoor : IDoorModule
             string name = await DoorShell.Ask(t, "Ship name", 25, ct);
             // Names shorter than three characters fall back to the user's handle.
             if (name.Length < 3) name = ctx.User.Handle;
-            ActionResult enter;
-            lock (DoorShell.Gate) enter = eng.Create(ctx.User.Id, ctx.User.Handle, name);
-            await Show(t, enter, ct);
-            if (!enter.Ok) return;
+            ActionResult made;
+            lock (DoorShell.Gate) made = eng.Create(ctx.User.Id, ctx.User.Handle, name);
+            await Show(t, made, ct);
+            if (!made.Ok) return;
             // Create returns only a result, so the new captain is fetched again by user id.
             lock (DoorShell.Gate) me = eng.GetByUser(ctx.User.Id);
         }
@@ -101,7 +101,7 @@ public sealed class RimwardDoor : IDoorModule
             {
                 // Other captains are copied into plain tuples (id, name, hull class, fighters)
                 // while the gate is held, so the awaited listing below reads no shared objects.
-                List<(int, string, string, int)> foes;
+                List<(int Id, string Name, string HullClass, int Fighters)> foes;
                 lock (DoorShell.Gate)
                     foes = eng.Players()
                         .Where(x => x.SectorId == me.SectorId && x.Id != me.Id)
@@ -110,7 +110,7 @@ public sealed class RimwardDoor : IDoorModule
                     await t.WriteLineAsync("@X08  Empty space. No other hulls.", ct);
                 else
                     foreach (var f in foes)
-                        await t.WriteLineAsync($"    @X0C{f.Item1} @X0F{f.Item2} @X08{f.Item3} ftr {f.Item4}", ct);
+                        await t.WriteLineAsync($"    @X0C{f.Id} @X0F{f.Name} @X08{f.HullClass} ftr {f.Fighters}", ct);
                 int? tid = await DoorShell.AskInt(t, "target captain id", ct);
                 if (tid.HasValue) lock (DoorShell.Gate) r = eng.Attack(me, tid.Value);
                 else await t.PauseAsync(ct);
@@ -164,9 +164,9 @@ public sealed class RimwardDoor : IDoorModule
         if (c == 'L') lock (DoorShell.Gate) r = eng.Land(me);
         else if (c == 'F')
         {
-            string pn = await DoorShell.Ask(t, "world name", 25, ct);
+            string worldName = await DoorShell.Ask(t, "world name", 25, ct);
             // World names under three characters are dropped and r stays null.
-            if (pn.Length >= 3) lock (DoorShell.Gate) r = eng.FoundPlanet(me, pn);
+            if (worldName.Length >= 3) lock (DoorShell.Gate) r = eng.FoundPlanet(me, worldName);
         }
         else if (c == 'C') lock (DoorShell.Gate) r = eng.BuildCitadel(me);
         else if (c == 'O') lock (DoorShell.Gate) r = eng.LoadColonists(me);
