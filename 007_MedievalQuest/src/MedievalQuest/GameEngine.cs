@@ -731,7 +731,7 @@ public sealed class GameEngine
             Gift = gift
         };
         _store.Save();
-        string bits = pick == null || pick.Count == 0 ? "" : " " + String.Join(", ", pick.Select(x => "+" + x.Gain + " " + x.Name)) + ".";
+        string bits = pick == null || pick.Count == 0 ? "" : " " + string.Join(", ", pick.Select(x => "+" + x.Gain + " " + x.Name)) + ".";
         return ActionResult.Win("Ascension", "Level " + oldLevel + " → " + c.Level + " — " + c.Title + "." + bits + " HP +" + change + ".");
     }
 

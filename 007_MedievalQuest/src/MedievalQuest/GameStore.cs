@@ -122,7 +122,7 @@ public sealed class GameStore
         try
         {
             if(characterId<1)return;
-            if(!NortazoPath(out var _,out var roadFile))return;
+            if(!NortazoPath(out _,out var roadFile))return;
             if(!File.Exists(roadFile!))return;
             var root=JObject.Parse(File.ReadAllText(roadFile!));
             if(root==null)return;
