@@ -37,7 +37,7 @@ public sealed class EchoMailService
         };
         foreach (var area in _db.Areas(Access.Admin).Where(a => a.IsEcho))
         {
-            foreach (var m in _db.ListMessages(area.Id, 0, int.MaxValue).Where(m => m.PostedUtc >= since))
+            foreach (var m in _db.ListMessages(area.Id, 0, int.MaxValue).Where(x => x.PostedUtc >= since))
             {
                 toss.Packets.Add(new EchoPacket
                 {
